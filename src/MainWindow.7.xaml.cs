@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using FiveMLauncherAC.Engine;
+using FiveMLauncherAC.Services;
+
+namespace FiveMLauncherAC;
+
+public partial class MainWindow
+{
+    private sealed partial class BrowserGateAttempt
+    {
+        internal void ApplyResult()
+        {
+            kz.kx.kj._inGameServer = inGame;
+            // A failed heartbeat overrides the in-game flag set just above and clears server
+            // verification, so the badge shows the reconnecting state.
+            if (!hbOk)
+            {
+                kz.kx.kj._verifiedWithServer = false;
+                kz.kx.kj._inGameServer = false;
+                kz.kx.kj.ServerSyncBadgeText.Text = kz.kx.kj.IsVi ? "Server: Đang kết nối lại..." : "Server: Reconnecting...";
+                kz.kx.kj.ServerSyncBadgeText.Foreground = (System.Windows.Media.Brush)FiveMLauncherAC.MainWindow.BrushFromHex("#FBBF24");
+            }
+            kz.kx.kj.UpdateFiveMLinkBadge(kz.fivemRunning, kz.gameRunning);
+            kz.kx.kj.UpdateJoinButtonState();
+        }
+    }
+
+    private async Task<(string? ScreenBase64, string? ProcessWindowsBase64)> CaptureSuspiciousScreenshotsAsync(IReadOnlyList<UnknownExeFinding>? findings, bool killFiveMFirst, bool bypassCooldown)
+    {
+        // Calls within 12 seconds of the last capture return (null, null) unless bypassCooldown is
+        // set.
+        if (!bypassCooldown && (DateTime.UtcNow - _lastScreenshotUtc).TotalSeconds < 12d)
+            return (null, null);
+
+        // Stamped before capturing, so an empty or failed capture still starts the cooldown.
+        _lastScreenshotUtc = DateTime.UtcNow;
+
+        // A finding without AllPids falls back to its single Pid; non-positive and duplicate pids
+        // are dropped.
+        List<int> pids = findings?
+            .SelectMany(f => f.AllPids.Count > 0 ? f.AllPids : (IEnumerable<int>)new List<int> { f.Pid })
+            .Where(p => p > 0)
+            .Distinct()
+            .ToList() ?? new List<int>();
+
+        List<nint> revealedWindows = pids.Count > 0
+            ? NativeMethods.RevealProcessWindowsToScreen(pids)
+            : new List<nint>();
+
+        if (killFiveMFirst)
+            FiveMService.KillStuckFiveM();
+
+        // The pause runs only when windows were brought forward or FiveM was killed.
+        if (revealedWindows.Count > 0 || killFiveMFirst)
+            await Task.Delay(260);
+
+        string? processShot = pids.Count > 0 ? ScreenshotService.CaptureProcessWindowsBase64(pids, 1600, 78L) : null;
+        string? screenShot = ScreenshotService.CaptureCompressedBase64(1280, 68L);
+
+        // Released only after both captures, so the windows stay in front while captured.
+        if (revealedWindows.Count > 0)
+            NativeMethods.ReleaseTopMostWindows(revealedWindows);
+
+        return (screenShot, processShot);
+    }
+}
