@@ -9,10 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using FiveMLauncherAC.Models;
-using FiveMLauncherAC.Net;
 using FiveMLauncherAC.Services;
-using FiveMLauncherAC.Theme;
-using FiveMLauncherAC.Util;
 
 namespace FiveMLauncherAC;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using FiveMLauncherAC.Native;
 
 namespace FiveMLauncherAC.Services;
 
