@@ -4,6 +4,286 @@ namespace FiveMLauncherAC
 {
     public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
+        // Fields for the named elements of MainWindow.xaml, in connection-id order. Connect fills them.
+#nullable disable
+        internal System.Windows.Controls.Border RootShell;
+        internal System.Windows.Controls.Grid ParallaxBgLayer1;
+        internal System.Windows.Media.TranslateTransform ParallaxTransform1;
+        internal System.Windows.Controls.Grid ParallaxBgLayer2;
+        internal System.Windows.Media.TranslateTransform ParallaxTransform2;
+        internal System.Windows.Controls.Canvas AmbientParticleCanvas;
+        internal System.Windows.Controls.Grid MainShellGrid;
+        internal System.Windows.Media.ScaleTransform MainShellScale;
+        internal System.Windows.Controls.TextBlock SubtitleText;
+        internal System.Windows.Controls.Grid MascotFloatContainer;
+        internal System.Windows.Media.TranslateTransform MascotFloatTransform;
+        internal System.Windows.Shapes.Ellipse MascotRingOuter;
+        internal System.Windows.Media.RotateTransform MascotRingRotate;
+        internal System.Windows.Media.Effects.DropShadowEffect MascotGlowEffect;
+        internal System.Windows.Controls.TextBlock HeroTitleText;
+        internal System.Windows.Controls.TextBlock HeroDescText;
+        internal System.Windows.Media.Effects.DropShadowEffect CityCardGlowEffect;
+        internal System.Windows.Controls.TextBlock CityNameText;
+        internal System.Windows.Shapes.Ellipse CityStatusDot;
+        internal System.Windows.Controls.TextBlock CityStatusText;
+        internal System.Windows.Controls.TextBlock CityPlayerCountText;
+        internal System.Windows.Controls.TextBlock CityPlayerLabelText;
+        internal System.Windows.Controls.TextBlock CitySlotPercentText;
+        internal System.Windows.Controls.ProgressBar CitySlotProgressBar;
+        internal System.Windows.Controls.Border DiscordProfileCard;
+        internal System.Windows.Shapes.Path DiscordAvatarFallback;
+        internal System.Windows.Shapes.Ellipse DiscordAvatarCircle;
+        internal System.Windows.Media.ImageBrush DiscordAvatarBrush;
+        internal System.Windows.Controls.TextBlock DiscordDisplayNameText;
+        internal System.Windows.Controls.Border DiscordWhitelistBadge;
+        internal System.Windows.Controls.TextBlock DiscordWhitelistBadgeText;
+        internal System.Windows.Controls.TextBlock DiscordIdText;
+        internal System.Windows.Shapes.Ellipse FiveMLinkDot;
+        internal System.Windows.Controls.TextBlock FiveMLinkText;
+        internal System.Windows.Controls.TextBlock ServerSyncBadgeText;
+        internal System.Windows.Controls.Border AlertGlowBg;
+        internal System.Windows.Media.Effects.DropShadowEffect AlertGlowEffect;
+        internal System.Windows.Controls.Border SecurityAlertBorder;
+        internal System.Windows.Controls.TextBlock SecurityAlertTitleText;
+        internal System.Windows.Controls.TextBlock SecurityAlertSubText;
+        internal System.Windows.Controls.Button ToolCacheBtn;
+        internal System.Windows.Controls.TextBlock ToolCacheLabel;
+        internal System.Windows.Controls.Button ToolNetBtn;
+        internal System.Windows.Controls.TextBlock ToolNetLabel;
+        internal System.Windows.Controls.Button ToolLogBtn;
+        internal System.Windows.Controls.TextBlock ToolLogLabel;
+        internal System.Windows.Controls.Button ToolKillBtn;
+        internal System.Windows.Controls.TextBlock ToolKillLabel;
+        internal System.Windows.Controls.Button SmoothPlayPillBtn;
+        internal System.Windows.Controls.TextBlock SmoothPlayLabel;
+        internal System.Windows.Controls.Button CrosshairPillBtn;
+        internal System.Windows.Controls.TextBlock CrosshairLabel;
+        internal System.Windows.Controls.Button SettingsPillBtn;
+        internal System.Windows.Controls.TextBlock SettingsLabel;
+        internal System.Windows.Controls.Button QuickLangPillBtn;
+        internal System.Windows.Controls.TextBlock QuickLangLabel;
+        internal System.Windows.Controls.Button RescanBtn;
+        internal System.Windows.Controls.TextBlock RescanLabel;
+        internal System.Windows.Controls.Button UpdatePillBtn;
+        internal System.Windows.Controls.TextBlock UpdateLabel;
+        internal System.Windows.Controls.Button BtnMinTaskbar;
+        internal System.Windows.Controls.Button BtnMinTray;
+        internal System.Windows.Controls.Button BtnCloseWindow;
+        internal System.Windows.Controls.Canvas SakuraDecorCanvas;
+        internal System.Windows.Shapes.Ellipse ScanRadarRing;
+        internal System.Windows.Media.RotateTransform ScanRadarRotate;
+        internal System.Windows.Shapes.Ellipse ScanHeadlineDot;
+        internal System.Windows.Controls.TextBlock ScanHeadlineText;
+        internal System.Windows.Controls.TextBlock ScanSubText;
+        internal System.Windows.Controls.Button OpenViolationsFolderBtn;
+        internal System.Windows.Controls.TextBlock OpenViolationsFolderText;
+        internal System.Windows.Controls.TextBlock ScanPercentText;
+        internal System.Windows.Controls.ProgressBar ScanProgressBar;
+        internal System.Windows.Shapes.Rectangle ProgressShineBar;
+        internal System.Windows.Media.TranslateTransform ProgressShineTransform;
+        internal System.Windows.Controls.Expander ScanDetailsExpander;
+        internal System.Windows.Controls.TextBlock ScanDetailsHeaderText;
+        internal System.Windows.Controls.TextBlock ScanDetailsBodyText;
+        internal System.Windows.Controls.ItemsControl ChecksGrid;
+        internal System.Windows.Controls.Border ScanStatusBanner;
+        internal System.Windows.Shapes.Path ScanStatusBannerIcon;
+        internal System.Windows.Controls.TextBlock ScanStatusBannerTitle;
+        internal System.Windows.Controls.TextBlock ScanStatusBannerSub;
+        internal System.Windows.Shapes.Path EcgWavePath;
+        internal System.Windows.Controls.TextBlock TrayHintText;
+        internal System.Windows.Shapes.Path JoinChevronLeft;
+        internal System.Windows.Controls.Border JoinEnergyRing;
+        internal System.Windows.Media.ScaleTransform JoinRingScale;
+        internal System.Windows.Controls.Border JoinGlowBackdrop;
+        internal System.Windows.Media.Effects.DropShadowEffect JoinGlowEffect;
+        internal System.Windows.Controls.Button JoinServerButton;
+        internal System.Windows.Media.ScaleTransform JoinBtnScale;
+        internal System.Windows.Shapes.Path JoinChevronRight;
+        internal System.Windows.Controls.Button FooterHowToBtn;
+        internal System.Windows.Controls.TextBlock FooterHowToLabel;
+        internal System.Windows.Controls.Button FooterPrivacyBtn;
+        internal System.Windows.Controls.TextBlock FooterPrivacyLabel;
+        internal System.Windows.Controls.Button FooterStatsBtn;
+        internal System.Windows.Controls.TextBlock FooterStatsLabel;
+        internal System.Windows.Controls.TextBlock FooterStatusText;
+        internal System.Windows.Controls.TextBlock VersionText;
+        internal System.Windows.Controls.Grid ConsentOverlay;
+        internal System.Windows.Controls.Border ConsentCard;
+        internal System.Windows.Controls.TextBlock ConsentTitleText;
+        internal System.Windows.Controls.TextBlock ConsentSubText;
+        internal System.Windows.Controls.Button ConsentLangViBtn;
+        internal System.Windows.Controls.Button ConsentLangEnBtn;
+        internal System.Windows.Controls.TextBlock ConsentBodyText;
+        internal System.Windows.Controls.CheckBox ConsentChk1;
+        internal System.Windows.Controls.TextBlock ConsentChk1Text;
+        internal System.Windows.Controls.CheckBox ConsentChk2;
+        internal System.Windows.Controls.TextBlock ConsentChk2Text;
+        internal System.Windows.Controls.Button ConsentDeclineBtn;
+        internal System.Windows.Controls.Button ConsentAcceptBtn;
+        internal System.Windows.Controls.Grid SmoothPlayOverlay;
+        internal System.Windows.Controls.Border SmoothPlayCard;
+        internal System.Windows.Controls.TextBlock SmoothTitleText;
+        internal System.Windows.Controls.TextBlock SmoothSubText;
+        internal System.Windows.Controls.Border SmoothConsentNotice;
+        internal System.Windows.Controls.TextBlock SmoothConsentNoticeText;
+        internal System.Windows.Controls.CheckBox SmoothTimerChk;
+        internal System.Windows.Controls.TextBlock SmoothTimerTitle;
+        internal System.Windows.Controls.TextBlock SmoothTimerDesc;
+        internal System.Windows.Controls.TextBlock TimerCompatibilityText;
+        internal System.Windows.Controls.CheckBox SmoothLowerBusyChk;
+        internal System.Windows.Controls.TextBlock SmoothBusyTitle;
+        internal System.Windows.Controls.TextBlock SmoothBusyDesc;
+        internal System.Windows.Controls.TextBlock SmoothBusyNote;
+        internal System.Windows.Controls.CheckBox SmoothRamCleanerChk;
+        internal System.Windows.Controls.TextBlock SmoothRamTitle;
+        internal System.Windows.Controls.TextBlock SmoothRamDesc;
+        internal System.Windows.Controls.TextBlock SmoothWarnTitle;
+        internal System.Windows.Controls.TextBlock SmoothWarnDesc;
+        internal System.Windows.Controls.CheckBox SmoothConsentChk;
+        internal System.Windows.Controls.TextBlock SmoothConsentBoxText;
+        internal System.Windows.Controls.Button SmoothCloseBtn;
+        internal System.Windows.Controls.Grid CrosshairModalOverlay;
+        internal System.Windows.Controls.Border CrosshairCard;
+        internal System.Windows.Controls.TextBlock ChTitleText;
+        internal System.Windows.Controls.TextBlock ChSubText;
+        internal System.Windows.Controls.Canvas CrosshairPreviewCanvas;
+        internal System.Windows.Media.Effects.DropShadowEffect ChPreviewGlow;
+        internal System.Windows.Controls.CheckBox CrosshairEnableChk;
+        internal System.Windows.Controls.CheckBox CrosshairGlowChk;
+        internal System.Windows.Controls.TextBlock ChStyleLabel;
+        internal System.Windows.Controls.RadioButton StyleDotRadio;
+        internal System.Windows.Controls.RadioButton StyleCrossRadio;
+        internal System.Windows.Controls.RadioButton StyleDynamicGapRadio;
+        internal System.Windows.Controls.RadioButton StyleCircleDotRadio;
+        internal System.Windows.Controls.RadioButton StyleDiamondRadio;
+        internal System.Windows.Controls.RadioButton StyleTacticalTRadio;
+        internal System.Windows.Controls.RadioButton StyleBracketsRadio;
+        internal System.Windows.Controls.RadioButton StyleBunnyRadio;
+        internal System.Windows.Controls.TextBlock ChColorLabel;
+        internal System.Windows.Controls.RadioButton ColorPinkRadio;
+        internal System.Windows.Controls.RadioButton ColorWhiteRadio;
+        internal System.Windows.Controls.RadioButton ColorMintRadio;
+        internal System.Windows.Controls.RadioButton ColorSkyRadio;
+        internal System.Windows.Controls.RadioButton ColorGoldRadio;
+        internal System.Windows.Controls.RadioButton ColorCrimsonRadio;
+        internal System.Windows.Controls.TextBlock ChCustomHexLabel;
+        internal System.Windows.Controls.TextBox ChCustomHexBox;
+        internal System.Windows.Controls.TextBlock ChSizeLabel;
+        internal System.Windows.Controls.TextBlock ChSizeValText;
+        internal System.Windows.Controls.Slider ChSizeSlider;
+        internal System.Windows.Controls.TextBlock ChThickLabel;
+        internal System.Windows.Controls.TextBlock ChThickValText;
+        internal System.Windows.Controls.Slider ChThickSlider;
+        internal System.Windows.Controls.TextBlock ChGapLabel;
+        internal System.Windows.Controls.TextBlock ChGapValText;
+        internal System.Windows.Controls.Slider ChGapSlider;
+        internal System.Windows.Controls.TextBlock ChOpacityLabel;
+        internal System.Windows.Controls.TextBlock ChOpacityValText;
+        internal System.Windows.Controls.Slider ChOpacitySlider;
+        internal System.Windows.Controls.TextBlock ChBorderlessHintText;
+        internal System.Windows.Controls.Button ChResetBtn;
+        internal System.Windows.Controls.Button ChCloseBtn;
+        internal System.Windows.Controls.Button ChApplyBtn;
+        internal System.Windows.Controls.Grid SettingsOverlay;
+        internal System.Windows.Controls.Border SettingsCard;
+        internal System.Windows.Controls.TextBlock SetTitleText;
+        internal System.Windows.Controls.TextBlock SetSubText;
+        internal System.Windows.Controls.CheckBox MinimiseTrayChk;
+        internal System.Windows.Controls.TextBlock SetTrayTitle;
+        internal System.Windows.Controls.TextBlock SetTrayDesc;
+        internal System.Windows.Controls.CheckBox TrayNotifyChk;
+        internal System.Windows.Controls.TextBlock SetNotifyTitle;
+        internal System.Windows.Controls.TextBlock SetNotifyDesc;
+        internal System.Windows.Controls.TextBlock SetGfxModeTitle;
+        internal System.Windows.Controls.TextBlock SetGfxModeDesc;
+        internal System.Windows.Controls.Button GfxLowBtn;
+        internal System.Windows.Controls.Button GfxBalancedBtn;
+        internal System.Windows.Controls.Button GfxUltraBtn;
+        internal System.Windows.Controls.CheckBox UiSoundChk;
+        internal System.Windows.Controls.TextBlock SetUiSoundTitle;
+        internal System.Windows.Controls.TextBlock SetUiSoundDesc;
+        internal System.Windows.Controls.Button LangViBtn;
+        internal System.Windows.Controls.Button LangEnBtn;
+        internal System.Windows.Controls.Button SetSaveBtn;
+        internal System.Windows.Controls.Grid BlockingExeOverlay;
+        internal System.Windows.Controls.Border BlockingExeCard;
+        internal System.Windows.Controls.TextBlock BlockModalTitle;
+        internal System.Windows.Controls.TextBlock BlockModalSub;
+        internal System.Windows.Controls.ItemsControl BlockingExeList;
+        internal System.Windows.Controls.Button BlockDismissBtn;
+        internal System.Windows.Controls.Button BlockKillAndRescanBtn;
+        internal System.Windows.Controls.Grid BunnyDialogOverlay;
+        internal System.Windows.Controls.Border BunnyDialogCard;
+        internal System.Windows.Controls.TextBlock DialogIconText;
+        internal System.Windows.Controls.TextBlock DialogTitleText;
+        internal System.Windows.Controls.TextBlock DialogMessageText;
+        internal System.Windows.Controls.Button DialogCancelBtn;
+        internal System.Windows.Controls.Button DialogSecondaryBtn;
+        internal System.Windows.Controls.Button DialogPrimaryBtn;
+        internal System.Windows.Controls.Grid StatsOverlay;
+        internal System.Windows.Controls.Border StatsCard;
+        internal System.Windows.Controls.TextBlock StatsTitleText;
+        internal System.Windows.Controls.TextBlock StatsSubText;
+        internal System.Windows.Controls.TextBlock StatServerLbl;
+        internal System.Windows.Controls.TextBlock StatServerValueText;
+        internal System.Windows.Controls.TextBlock StatPlayersLbl;
+        internal System.Windows.Controls.TextBlock StatPlayersValueText;
+        internal System.Windows.Controls.TextBlock StatDurationLbl;
+        internal System.Windows.Controls.TextBlock StatScanDurationText;
+        internal System.Windows.Controls.TextBlock StatSummaryLbl;
+        internal System.Windows.Controls.TextBlock StatModulesSummaryText;
+        internal System.Windows.Controls.TextBlock StatSessionText;
+        internal System.Windows.Controls.TextBlock StatHwidText;
+        internal System.Windows.Controls.Button StatsCloseBtn;
+        internal System.Windows.Controls.Grid ViolationFolderOverlay;
+        internal System.Windows.Controls.Border ViolationFolderCard;
+        internal System.Windows.Controls.TextBlock ViolationPickerTitle;
+        internal System.Windows.Controls.TextBlock ViolationPickerSub;
+        internal System.Windows.Controls.ItemsControl ViolationFolderList;
+        internal System.Windows.Controls.Button ViolationPickerCloseBtn;
+        internal System.Windows.Controls.Grid DiscordGateOverlay;
+        internal System.Windows.Controls.Border DiscordGateCard;
+        internal System.Windows.Controls.TextBlock DiscordGateTitleText;
+        internal System.Windows.Controls.TextBlock DiscordGateSubText;
+        internal System.Windows.Controls.Border DiscordGateAccountBox;
+        internal System.Windows.Media.ImageBrush DiscordGateAvatarBrush;
+        internal System.Windows.Controls.TextBlock DiscordGateUserNameText;
+        internal System.Windows.Controls.TextBlock DiscordGateUserIdText;
+        internal System.Windows.Controls.TextBlock DiscordGateReq1Text;
+        internal System.Windows.Controls.TextBlock DiscordGateReq2Text;
+        internal System.Windows.Controls.TextBlock DiscordGateStatusText;
+        internal System.Windows.Controls.Button DiscordGateExitBtn;
+        internal System.Windows.Controls.Button DiscordGateWebBtn;
+        internal System.Windows.Controls.Button DiscordGateRetryBtn;
+        internal System.Windows.Controls.Button DiscordGateLoginBtn;
+        internal System.Windows.Controls.Border BunnyToastBorder;
+        internal System.Windows.Media.TranslateTransform ToastSlideTransform;
+        internal System.Windows.Controls.Border ToastAccentBar;
+        internal System.Windows.Controls.TextBlock ToastTitleText;
+        internal System.Windows.Controls.TextBlock ToastSubText;
+        internal System.Windows.Controls.Grid LoadingOverlay;
+        internal System.Windows.Media.RotateTransform LoadingRingRotate;
+        internal System.Windows.Controls.TextBlock LoadingSubText;
+#nullable restore
+
+        private bool _contentLoaded;
+
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.10.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/FiveMLauncherAC;component/mainwindow.xaml", System.UriKind.Relative);
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+        }
+
         [System.Diagnostics.DebuggerNonUserCode()]
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.10.0")]
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
@@ -893,6 +1173,19 @@ namespace FiveMLauncherAC
                     break;
                 default:
                     this._contentLoaded = true;
+                    break;
+            }
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.10.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 244:
+                    ((System.Windows.Controls.Button)(target)).Click += this.OpenSelectedViolationFolder_Click;
                     break;
             }
         }
