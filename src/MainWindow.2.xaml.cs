@@ -435,7 +435,7 @@ namespace FiveMLauncherAC
                 // signal.
                 _activateEvent = new System.Threading.EventWaitHandle(
                     false, System.Threading.EventResetMode.AutoReset,
-                    "Local\\DalleZoLauncher_ActivateEvent");
+                    App.ActivateEventName);
 
                 _ = Task.Run(() =>
                 {

@@ -341,7 +341,7 @@ namespace FiveMLauncherAC
             // The gates run in a fixed order: update first, then Discord whitelist, then ban
             // status, and only then the PC scan. Any gate that stops the flow returns before the
             // scan flags below are reset, so the previous run's state stays on screen.
-            if (await CheckUpdateGateAsync(fromScanGate: true))
+            if (await CheckUpdateGateAsync(promptIfAvailable: true))
                 return;
 
             // 1. Kiểm tra/Xác thực Discord Whitelist trước khi chạy kiểm tra PC an ninh
@@ -449,14 +449,14 @@ namespace FiveMLauncherAC
                     // Blocking executables and script hosts are evaluated again here, apart from
                     // the report. The combined list feeds the screenshot, the server submission
                     // and the dialog.
-                    var exeFindings = UnknownExeMonitor.EvaluateInitialBlockingExes(true).Findings;
-                    var scriptFindings = UnknownExeMonitor.EvaluateScriptHostsAndWebCheats().Findings;
+                    var exeFindings = UnknownExeMonitor.EvaluateInitialBlockingExes(true).findings;
+                    var scriptFindings = UnknownExeMonitor.EvaluateScriptHostsAndWebCheats().findings;
                     if (scriptFindings.Count > 0) exeFindings.AddRange(scriptFindings);
 
-                    // The screenshot is taken before submitting, so its path, or the error if
-                    // capture failed, can travel in the same verification request.
-                    var (screenshotPath, screenshotError) = await CaptureViolationEvidenceAsync(exeFindings, markReported: false, uploadImmediately: true);
-                    var (synced, acceptedVerify, syncError) = await _api.SubmitVerificationAsync(report, _hwid, fivemRunning, ct, screenshotPath, screenshotError, exeFindings);
+                    // The screenshots are taken before submitting, so both images can travel in the
+                    // same verification request.
+                    var (desktopB64, appB64) = await CaptureViolationEvidenceAsync(exeFindings, killFiveMFirst: false, bypassCooldown: true);
+                    var (synced, acceptedVerify, syncError) = await _api.SubmitVerificationAsync(report, _hwid, fivemRunning, ct, desktopB64, appB64, exeFindings);
 
                     _lastSyncError = syncError;
                     // When the sync itself failed, both flags stay false, so a submission that
@@ -484,7 +484,7 @@ namespace FiveMLauncherAC
                     // The blocking-exe dialog appears only when there are concrete exe or script
                     // findings. A failure in other modules shows only the toast and the headline.
                     if (exeFindings.Count > 0)
-                        ShowBlockingExeDialog(exeFindings, gameProcessWasRunning: false);
+                        ShowBlockingExeDialog(exeFindings, dueToFiveMKill: false);
                 }
                 else
                 {

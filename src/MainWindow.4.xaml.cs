@@ -368,9 +368,9 @@ public partial class MainWindow : Window
     private void HideToTray(string? tipText = null)
     {
         Hide();
-        // The graphics mode is switched to active: true while hidden and back to false in
+        // The graphics mode is switched to paused: true while hidden and back to false in
         // RestoreFromTray; the two calls are paired.
-        ApplyGraphicsMode(_prefs.GraphicsMode, active: true);
+        ApplyGraphicsMode(_prefs.GraphicsMode, paused: true);
 
         // The balloon shows only with tray notifications on, a non-empty text and an existing tray
         // icon. The 2500 ms is its display timeout.
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
     {
         Show();
         WindowState = WindowState.Normal;
-        ApplyGraphicsMode(_prefs.GraphicsMode, active: false);
+        ApplyGraphicsMode(_prefs.GraphicsMode, paused: false);
         Activate();
     }
 

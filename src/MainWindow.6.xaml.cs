@@ -162,7 +162,7 @@ public partial class MainWindow : Window
                 {
                     // If an update is already required, the gate check is skipped. While blocked,
                     // this retries every 3 seconds without scanning.
-                    var updateBlocked = _updateRequired || await CheckUpdateGateAsync(showMessage: true);
+                    var updateBlocked = _updateRequired || await CheckUpdateGateAsync(promptIfAvailable: true);
                     if (updateBlocked)
                     {
                         await Task.Delay(3000, ct);
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
                     if (!fullPassed)
                     {
                         _lastReport = fullReport;
-                        var initialBlocking = UnknownExeMonitor.EvaluateInitialBlockingExes().HardBlockReasons;
+                        var initialBlocking = UnknownExeMonitor.EvaluateInitialBlockingExes().findings;
                         await HandleRuntimeViolationAsync(true, true, fullDetails, initialBlocking, ct);
                         continue;
                     }
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
                 var (deepPassed, deepDetails) = await _scanRunner.RunDeepRuntimeCheckAsync(ct);
                 if (!deepPassed)
                 {
-                    var initialBlocking = UnknownExeMonitor.EvaluateInitialBlockingExes().HardBlockReasons;
+                    var initialBlocking = UnknownExeMonitor.EvaluateInitialBlockingExes().findings;
                     await HandleRuntimeViolationAsync(fivemRunning, armed, deepDetails, initialBlocking, ct);
                 }
             }

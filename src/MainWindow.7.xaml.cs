@@ -9,23 +9,20 @@ namespace FiveMLauncherAC;
 
 public partial class MainWindow
 {
-    private sealed partial class BrowserGateAttempt
+    private void UpdateFiveMLinkBadge(bool fivemRunning, bool gameRunning, bool inGame, bool heartbeatHealthy)
     {
-        internal void ApplyResult()
+        _inGameServer = inGame;
+        // A failed heartbeat overrides the in-game flag set just above and clears server
+        // verification, so the badge shows the reconnecting state.
+        if (!heartbeatHealthy)
         {
-            kz.kx.kj._inGameServer = inGame;
-            // A failed heartbeat overrides the in-game flag set just above and clears server
-            // verification, so the badge shows the reconnecting state.
-            if (!hbOk)
-            {
-                kz.kx.kj._verifiedWithServer = false;
-                kz.kx.kj._inGameServer = false;
-                kz.kx.kj.ServerSyncBadgeText.Text = kz.kx.kj.IsVi ? "Server: Đang kết nối lại..." : "Server: Reconnecting...";
-                kz.kx.kj.ServerSyncBadgeText.Foreground = (System.Windows.Media.Brush)FiveMLauncherAC.MainWindow.BrushFromHex("#FBBF24");
-            }
-            kz.kx.kj.UpdateFiveMLinkBadge(kz.fivemRunning, kz.gameRunning);
-            kz.kx.kj.UpdateJoinButtonState();
+            _verifiedWithServer = false;
+            _inGameServer = false;
+            ServerSyncBadgeText.Text = IsVi ? "Server: Đang kết nối lại..." : "Server: Reconnecting...";
+            ServerSyncBadgeText.Foreground = (System.Windows.Media.Brush)FiveMLauncherAC.MainWindow.BrushFromHex("#FBBF24");
         }
+        UpdateFiveMLinkBadge(fivemRunning, gameRunning);
+        UpdateJoinButtonState();
     }
 
     private async Task<(string? ScreenBase64, string? ProcessWindowsBase64)> CaptureSuspiciousScreenshotsAsync(IReadOnlyList<UnknownExeFinding>? findings, bool killFiveMFirst, bool bypassCooldown)

@@ -178,9 +178,7 @@ namespace FiveMLauncherAC
                     try { await Task.Delay(160); } catch { }
                 }
 
-                var result = await Task.Run(() => EvidenceCaptureService.CaptureViolationEvidence(findings, bypassCooldown));
-                desktopB64 = result.Desktop != null ? System.Convert.ToBase64String(result.Desktop) : null;
-                appB64 = result.App != null ? System.Convert.ToBase64String(result.App) : null;
+                (desktopB64, appB64) = await Task.Run(() => CaptureSuspiciousScreenshotsAsync(findings, false, bypassCooldown));
                 // This is only stamped after a capture that did not throw. The rescan paths reset
                 // it to MinValue.
                 _lastScreenshotUtc = DateTime.UtcNow;
@@ -340,6 +338,8 @@ namespace FiveMLauncherAC
             _heartbeatCts?.Dispose();
             _heartbeatCts = new CancellationTokenSource();
             var ct = _heartbeatCts.Token;
+            _ = Task.Run(() => RunBackgroundLoopAsync(ct), ct);
+            _ = Task.Run(() => RunRuntimeMonitorAsync(ct), ct);
 
             _ = Task.Run(async () =>
             {
@@ -356,7 +356,7 @@ namespace FiveMLauncherAC
                             continue;
 
                         var childExeFindings = await Task.Run(() => UnknownExeMonitor.CollectRuntimeChildFindings(_hwid));
-                        var runtimeFlags = childExeFindings.Select(f => $"CHILD_EXE:{f.Reason}").ToList();
+                        var runtimeFlags = childExeFindings.Select(f => $"CHILD_EXE:{f.ProductInfo}").ToList();
                         
                         // Bắn API Heartbeat nếu đang kết nối hoặc đang chơi, hoặc nhận bất kỳ bằng chứng lạ
                         bool shouldPing = connecting || running || _inGameServer || childExeFindings.Count > 0;
@@ -574,7 +574,7 @@ namespace FiveMLauncherAC
             // mode instead of scanning.
             if (!_hasConsentedThisSession)
             {
-                ShowConsentModal(isRescan: true);
+                ShowConsentModal(firstLaunch: false);
                 return;
             }
             _lastScreenshotUtc = DateTime.MinValue;

@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             if (_hasConsentedThisSession)
                 StartScanAndVerifyAsync();
             else
-                ShowConsentModal(startScanAfter: true);
+                ShowConsentModal(firstLaunch: false);
         });
         menu.Items.Add("Bật/Tắt Tâm ngắm (Crosshair)", null, (_, _) =>
         {
@@ -246,11 +246,11 @@ public partial class MainWindow : Window
         StartCityPlayerCountLoop();
         StartUpdateWatchLoop();
         // Not awaited, so the update gate check runs alongside the loops started above.
-        CheckUpdateGateAsync(isInitialLoad: true);
+        CheckUpdateGateAsync(promptIfAvailable: true);
         UpdateDiscordSidebarCard(null);
         _ = RefreshDiscordStatusAsync(false);
         // The consent modal comes last, and the first scan starts only after the player agrees.
-        ShowConsentModal(startScanAfter: true);
+        ShowConsentModal(firstLaunch: true);
     }
 
     private void ShowStartupLoadingAndReveal()

@@ -76,6 +76,11 @@ public static class SelfUpdaterService
         return hash.ToLowerInvariant();
     }
 
+    /// <summary>
+    /// The running launcher's own SHA-256 hex, or "" when it cannot be read.
+    /// </summary>
+    public static string GetLocalHash() => ResolveSelfHash(Environment.ProcessPath ?? "");
+
     private static bool IsAllowedUpdateUrl(string url, string apiBaseUrl)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return false;

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -946,6 +947,80 @@ public sealed class UnknownExeMonitor
         return ScanProcessesByTier(criticalTier: true, includeHiddenWindows, verifiedSafePidsCache);
     }
 
+    /// <summary>
+    /// The heartbeat's evidence: executables whose parent is a running FiveM client process
+    /// ("FiveM" or "FiveM_*", not a launcher), judged like the process scan. Signed, ignored,
+    /// internet-cafe and clean Program Files children pass unless they carry a critical hit.
+    /// </summary>
+    public static List<UnknownExeFinding> CollectRuntimeChildFindings(string hwid)
+    {
+        var findings = new List<UnknownExeFinding>();
+        var snapshot = GetProcessSnapshot();
+        var fivemPids = snapshot
+            .Where(e => e.Pid != Environment.ProcessId
+                        && !e.Name.Contains("Launcher", StringComparison.OrdinalIgnoreCase)
+                        && (e.Name.Equals("FiveM", StringComparison.OrdinalIgnoreCase)
+                            || e.Name.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase)))
+            .Select(e => e.Pid)
+            .ToHashSet();
+        if (fivemPids.Count == 0)
+        {
+            return findings;
+        }
+
+        var windowMap = NativeMethods.GetAppWindowMapByPid(includeHiddenWindows: true);
+        foreach (var (pid, parentPid, procName) in snapshot)
+        {
+            if (pid == Environment.ProcessId || !fivemPids.Contains(parentPid))
+            {
+                continue;
+            }
+            try
+            {
+                // Windows reuses PIDs, so a process older than its listed parent was started by an
+                // earlier process that held the same PID.
+                using (var child = Process.GetProcessById(pid))
+                using (var parent = Process.GetProcessById(parentPid))
+                {
+                    if (child.StartTime < parent.StartTime) continue;
+                }
+
+                string? exePath = NativeMethods.GetProcessImagePath(pid);
+                if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath) || IsSelfOrTrustedSystemPath(exePath, procName))
+                {
+                    continue;
+                }
+
+                var verdict = GetCachedExeVerdict(exePath, computeSha: true);
+                if (verdict.CriticalHit == null &&
+                    (verdict.IsSigned || IgnoredSafeProcessNames.Contains(procName) || IsTrustedCyberCafeClient(exePath, procName) ||
+                     (verdict.PackerWarningHit == null && IsInstalledInProgramFiles(exePath))))
+                {
+                    continue;
+                }
+
+                windowMap.TryGetValue(pid, out var winInfo);
+                findings.Add(new UnknownExeFinding
+                {
+                    Pid = pid,
+                    AllPids = new List<int> { pid },
+                    ProcessName = procName,
+                    WindowTitle = !string.IsNullOrWhiteSpace(winInfo?.Title) ? winInfo.Title : "(Chạy ngầm / Không cửa sổ)",
+                    ExePath = exePath,
+                    SignatureStatus = verdict.IsSigned ? ("Signed (" + verdict.Signer + ")") : "Unsigned / Không chữ ký số",
+                    Sha256 = verdict.Sha256,
+                    ProductInfo = verdict.CriticalHit ?? verdict.PackerWarningHit
+                        ?? $"Unsigned unknown child of FiveM: {Path.GetFileName(exePath)} ({GetPeMetadataSummary(exePath)})"
+                });
+            }
+            catch
+            {
+                // Exited or access denied
+            }
+        }
+        return findings;
+    }
+
     private static (List<string> issues, List<UnknownExeFinding> findings) ScanProcessesByTier(
         bool criticalTier,
         bool includeHiddenWindows,
@@ -1303,4 +1378,61 @@ public sealed class UnknownExeMonitor
             return "N/A";
         }
     }
+
+    /// <summary>
+    /// One Toolhelp snapshot of every process: its id, its parent's id and its image name without
+    /// ".exe". Empty when the snapshot cannot be taken.
+    /// </summary>
+    private static List<(int Pid, int ParentPid, string Name)> GetProcessSnapshot()
+    {
+        var list = new List<(int Pid, int ParentPid, string Name)>();
+        IntPtr snap = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+        if (snap == IntPtr.Zero || snap == new IntPtr(-1))
+        {
+            return list;
+        }
+        try
+        {
+            var entry = new PROCESSENTRY32W { dwSize = (uint)Marshal.SizeOf<PROCESSENTRY32W>() };
+            for (bool ok = Process32FirstW(snap, ref entry); ok; ok = Process32NextW(snap, ref entry))
+            {
+                list.Add(((int)entry.th32ProcessID, (int)entry.th32ParentProcessID, Path.GetFileNameWithoutExtension(entry.szExeFile)));
+            }
+        }
+        finally
+        {
+            CloseHandle(snap);
+        }
+        return list;
+    }
+
+    private const uint TH32CS_SNAPPROCESS = 0x00000002;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct PROCESSENTRY32W
+    {
+        public uint dwSize;
+        public uint cntUsage;
+        public uint th32ProcessID;
+        public IntPtr th32DefaultHeapID;
+        public uint th32ModuleID;
+        public uint cntThreads;
+        public uint th32ParentProcessID;
+        public int pcPriClassBase;
+        public uint dwFlags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string szExeFile;
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern IntPtr CreateToolhelp32Snapshot(uint dwFlags, uint th32ProcessID);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool Process32FirstW(IntPtr hSnapshot, ref PROCESSENTRY32W lppe);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool Process32NextW(IntPtr hSnapshot, ref PROCESSENTRY32W lppe);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CloseHandle(IntPtr hObject);
 }
