@@ -328,8 +328,8 @@ namespace FiveMLauncherAC
         }
 
         /// <summary>
-        /// Calling this again cancels and disposes the previous token, so only one pair of loops
-        /// runs at a time. Both loops wake every 15 seconds. Cancellation during the delay ends a
+        /// Calling this again cancels and disposes the previous token, so only one set of loops
+        /// runs at a time. The two loops below wake every 15 seconds. Cancellation during the delay ends a
         /// loop, and any other exception is swallowed so one failed round does not stop it.
         /// </summary>
         private void StartHeartbeatLoop()
@@ -358,8 +358,8 @@ namespace FiveMLauncherAC
                         var childExeFindings = await Task.Run(() => UnknownExeMonitor.CollectRuntimeChildFindings(_hwid));
                         var runtimeFlags = childExeFindings.Select(f => $"CHILD_EXE:{f.ProductInfo}").ToList();
                         
-                        // Bắn API Heartbeat nếu đang kết nối hoặc đang chơi, hoặc nhận bất kỳ bằng chứng lạ
-                        bool shouldPing = connecting || running || _inGameServer || childExeFindings.Count > 0;
+                        // Only evidence is a violation (the clean heartbeat is RunBackgroundLoopAsync's).
+                        bool shouldPing = childExeFindings.Count > 0;
                         // A child-exe finding alone is enough to ping, even when FiveM is neither
                         // running nor connecting.
                         if (shouldPing)
