@@ -1401,7 +1401,7 @@ public sealed class UnknownExeMonitor
         }
         finally
         {
-            CloseHandle(snap);
+            NativeMethods.CloseHandle(snap);
         }
         return list;
     }
@@ -1432,7 +1432,4 @@ public sealed class UnknownExeMonitor
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool Process32NextW(IntPtr hSnapshot, ref PROCESSENTRY32W lppe);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr hObject);
 }
