@@ -632,10 +632,14 @@ namespace FiveMLauncherAC
 
         private void OpenSmoothPlay_Click(object sender, RoutedEventArgs e)
         {
+            // Each box's change saves all three, so the saved values are read before any is set.
+            var timer = _prefs.TimerResolutionEnabled;
+            var lowerBusy = _prefs.LowerBusyAppsEnabled;
+            var ramCleaner = _prefs.StandbyRamCleanerEnabled;
             SmoothConsentChk.IsChecked = _prefs.SmoothPlayConsent;
-            SmoothTimerChk.IsChecked = _prefs.TimerResolutionEnabled;
-            SmoothLowerBusyChk.IsChecked = _prefs.LowerBusyAppsEnabled;
-            SmoothRamCleanerChk.IsChecked = _prefs.StandbyRamCleanerEnabled;
+            SmoothTimerChk.IsChecked = timer;
+            SmoothLowerBusyChk.IsChecked = lowerBusy;
+            SmoothRamCleanerChk.IsChecked = ramCleaner;
             TimerCompatibilityText.Text = SmoothPlayService.IsWindows11OrNewer
                 ? (IsVi ? "Windows 11 · hỗ trợ timer 0.5 ms riêng cho tiến trình game" : "Windows 11 · per-process 0.5 ms timer supported while FiveM runs")
                 : (IsVi ? "Windows 10 · dùng timer 1 ms khi đang chơi và tự khôi phục khi thoát" : "Windows 10 · applies 1 ms timer while FiveM runs, restored on exit");
