@@ -24,6 +24,8 @@ public partial class MainWindow : Window
         if (!_isExplicitExit)
         {
             e.Cancel = true;
+            if (WindowState == WindowState.Minimized)
+                RestoreFromTray();
             ShowBunnyExitConfirm();
             return;
         }
