@@ -609,6 +609,8 @@ public partial class MainWindow : Window
 
         _lastDiscordStatus = status;
         _discordWhitelisted = status.Ok && status.Whitelisted;
+        if (_discordWhitelisted)
+            HideModal(DiscordGateOverlay, DiscordGateCard);
         UpdateDiscordSidebarCard(status);
         UpdateJoinButtonState();
         return _discordWhitelisted;
