@@ -633,12 +633,16 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task CheckAndSyncRemoteFlagsAsync(string localHash, CancellationToken ct)
     {
-        var (banned, _) = await _api.FetchChallengeAsync(_hwid);
-        var banId = _api.LastBanId;
-        if (banned && banId.HasValue && banId != _remoteBanAppliedId)
+        // The ban probe sends the hwid and Discord id, so it waits for the player's consent.
+        if (_hasConsentedThisSession)
         {
-            _remoteBanAppliedId = banId;
-            Dispatcher.Invoke(() => ApplyBannedUiState(banId.Value, _api.LastBanReason));
+            var (banned, _) = await _api.FetchChallengeAsync(_hwid);
+            var banId = _api.LastBanId;
+            if (banned && banId.HasValue && banId != _remoteBanAppliedId)
+            {
+                _remoteBanAppliedId = banId;
+                Dispatcher.Invoke(() => ApplyBannedUiState(banId.Value, _api.LastBanReason));
+            }
         }
 
         // The same rule as CheckUpdateAvailabilityAsync: only a whole hash on both sides, with
