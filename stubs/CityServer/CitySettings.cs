@@ -18,7 +18,7 @@ public sealed class CitySettings
     public DiscordUser DiscordUser { get; init; } = new("", "", "", "");
     public List<string> WhitelistedDiscordIds { get; init; } = new();
     public List<BannedHwid> BannedHwids { get; init; } = new();
-    /// <summary>The launcher build offered as the update; a relative path is taken from the working directory.</summary>
+    /// <summary>The launcher build offered as the update; a relative path is taken from the working directory, stubs/CityServer under dotnet run.</summary>
     public string UpdateFile { get; init; } = "";
     public bool AutoUpdate { get; init; }
 
