@@ -13,11 +13,14 @@ namespace FiveMLauncherAC.Services;
 /// </summary>
 public static class FiveMService
 {
-    private static bool IsClient(Process p) =>
-        p.Id != Environment.ProcessId
-        && !p.ProcessName.Contains("Launcher", StringComparison.OrdinalIgnoreCase)
-        && (p.ProcessName.Equals("FiveM", StringComparison.OrdinalIgnoreCase)
-            || p.ProcessName.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase));
+    /// <summary>The client rule on a process id and name; UnknownExeMonitor applies it to its snapshot.</summary>
+    internal static bool IsClient(int pid, string name) =>
+        pid != Environment.ProcessId
+        && !name.Contains("Launcher", StringComparison.OrdinalIgnoreCase)
+        && (name.Equals("FiveM", StringComparison.OrdinalIgnoreCase)
+            || name.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase));
+
+    private static bool IsClient(Process p) => IsClient(p.Id, p.ProcessName);
 
     private static bool IsGame(Process p) =>
         p.ProcessName.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase)

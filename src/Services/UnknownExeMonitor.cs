@@ -957,10 +957,7 @@ public sealed class UnknownExeMonitor
         var findings = new List<UnknownExeFinding>();
         var snapshot = GetProcessSnapshot();
         var fivemPids = snapshot
-            .Where(e => e.Pid != Environment.ProcessId
-                        && !e.Name.Contains("Launcher", StringComparison.OrdinalIgnoreCase)
-                        && (e.Name.Equals("FiveM", StringComparison.OrdinalIgnoreCase)
-                            || e.Name.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase)))
+            .Where(e => FiveMService.IsClient(e.Pid, e.Name))
             .Select(e => e.Pid)
             .ToHashSet();
         if (fivemPids.Count == 0)
