@@ -212,10 +212,12 @@ public sealed class UnknownExeMonitor
             catch { }
         }
 
-        // Any process named with this prefix, or with this exact name, passes on its name alone,
-        // wherever its file sits.
-        if (procName.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase) ||
-            procName.Equals("BunnyLauncher", StringComparison.OrdinalIgnoreCase))
+        // A process named with this prefix passes on its name only from FiveM's own folder, and one
+        // with this exact name only from beside this launcher.
+        if ((procName.StartsWith("FiveM_", StringComparison.OrdinalIgnoreCase) &&
+             CheatSignatures.PathStartsWithDirectory(exePath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FiveM"))) ||
+            (procName.Equals("BunnyLauncher", StringComparison.OrdinalIgnoreCase) &&
+             CheatSignatures.PathStartsWithDirectory(exePath, Path.GetDirectoryName(currentExe))))
         {
             return true;
         }

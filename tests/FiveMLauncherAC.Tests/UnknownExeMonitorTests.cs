@@ -49,12 +49,20 @@ public sealed class UnknownExeMonitorTests : IDisposable
     public void IsTempDownloadsDesktopOrRemovable(string path, bool expected)
         => Assert.Equal(expected, UnknownExeMonitor.IsTempDownloadsDesktopOrRemovable(path));
 
-    // The Windows, WindowsApps and Defender folders resolve only on Windows.
+    // The Windows, WindowsApps and Defender folders resolve only on Windows. A relative path is
+    // taken from LocalApplicationData; "<self>" is this process's folder.
     [Theory]
     [InlineData(null, "anything", true)]                     // this process's own file
-    [InlineData("/g/a\0b.exe", "FiveM_b3095_GTAProcess", true)] // bad path: name checks still run
-    [InlineData("/g/x.exe", "bunnylauncher", true)]
-    [InlineData("/g/x.exe", "BunnyLauncher2", false)]
+    [InlineData("FiveM/FiveM.app/a\0b.exe", "FiveM_b3095_GTAProcess", false)] // bad path
+    [InlineData("FiveM/FiveM.app/x.exe", "FiveM_b3095_GTAProcess", true)]
+    [InlineData("/g/x.exe", "FiveM_b3095_GTAProcess", false)] // the name alone, from any folder
+    [InlineData("<self>/x.exe", "bunnylauncher", true)]
+    [InlineData("/g/x.exe", "bunnylauncher", false)]
+    [InlineData("<self>/x.exe", "BunnyLauncher2", false)]
     public void IsSelfOrTrustedSystemPath(string? path, string procName, bool expected)
-        => Assert.Equal(expected, UnknownExeMonitor.IsSelfOrTrustedSystemPath(path ?? Environment.ProcessPath!, procName));
+    {
+        path = path?.Replace("<self>", Path.GetDirectoryName(Environment.ProcessPath));
+        path = path == null ? Environment.ProcessPath! : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path);
+        Assert.Equal(expected, UnknownExeMonitor.IsSelfOrTrustedSystemPath(path, procName));
+    }
 }
