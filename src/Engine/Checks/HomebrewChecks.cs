@@ -742,9 +742,11 @@ namespace FiveMLauncherAC.Engine.Checks
                                 if (content.Contains(@"\AppData\Local\Temp", StringComparison.OrdinalIgnoreCase) ||
                                     content.Contains("-EncodedCommand", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // A file containing "Microsoft" anywhere is never reported,
-                                    // even if it also points into Temp or uses an encoded command.
-                                    if (!content.Contains("Microsoft", StringComparison.OrdinalIgnoreCase))
+                                    // A file containing "Microsoft" anywhere outside the task
+                                    // schema's namespace address, which every task file carries, is
+                                    // never reported, even if it also points into Temp or uses an
+                                    // encoded command.
+                                    if (!content.Replace("schemas.microsoft.com", "", StringComparison.OrdinalIgnoreCase).Contains("Microsoft", StringComparison.OrdinalIgnoreCase))
                                     {
                                         hits.Add($"Suspicious task: {Path.GetFileName(file)}");
                                     }
