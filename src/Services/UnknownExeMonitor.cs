@@ -166,6 +166,11 @@ public sealed class UnknownExeMonitor
     /// Maps a PID to the start ticks of the instance found clean.
     /// </summary>
     private static readonly ConcurrentDictionary<int, long> _cleanScriptPidCache = new();
+    /// <summary>
+    /// Maps each PID of the verified-PID cache to the start ticks of the instance that was
+    /// verified, so a reused PID is not skipped through the cache.
+    /// </summary>
+    private static readonly ConcurrentDictionary<int, long> _verifiedPidStartTicks = new();
 
     /// <summary>
     /// An empty Sha256 means hashing was skipped; "N/A" means it failed or the file was missing.
@@ -1031,6 +1036,7 @@ public sealed class UnknownExeMonitor
         var windowMap = NativeMethods.GetAppWindowMapByPid(includeHiddenWindows);
 
         var newlyVerifiedPids = new List<int>();
+        var passStartTicks = new Dictionary<int, long>();
 
         var allProcs = Process.GetProcesses();
         foreach (var proc in allProcs)
@@ -1041,8 +1047,16 @@ public sealed class UnknownExeMonitor
                 {
                     continue;
                 }
-                // PIDs verified in an earlier clean critical pass are skipped without any lookups.
-                if (criticalTier && verifiedSafePidsCache is not null && verifiedSafePidsCache.Contains(proc.Id))
+                // PIDs verified in an earlier clean critical pass are skipped without any lookups
+                // but the start time, which tells a reused PID from the process that was verified.
+                long startTicks = 0;
+                if (criticalTier && verifiedSafePidsCache is not null)
+                {
+                    try { startTicks = proc.StartTime.ToUniversalTime().Ticks; } catch { }
+                    passStartTicks[proc.Id] = startTicks;
+                }
+                if (criticalTier && verifiedSafePidsCache is not null && verifiedSafePidsCache.Contains(proc.Id)
+                    && startTicks != 0 && _verifiedPidStartTicks.TryGetValue(proc.Id, out long verifiedTicks) && verifiedTicks == startTicks)
                 {
                     newlyVerifiedPids.Add(proc.Id);
                     continue;
@@ -1205,9 +1219,11 @@ public sealed class UnknownExeMonitor
         if (criticalTier && verifiedSafePidsCache is not null && issues.Count == 0)
         {
             verifiedSafePidsCache.Clear();
+            _verifiedPidStartTicks.Clear();
             foreach (int pid in newlyVerifiedPids)
             {
                 verifiedSafePidsCache.Add(pid);
+                _verifiedPidStartTicks[pid] = passStartTicks[pid];
             }
         }
 
