@@ -1284,18 +1284,26 @@ public sealed class UnknownExeMonitor
                 .ToList();
 
             List<IntPtr> revealedHwnds = allPids.Count > 0 ? NativeMethods.RevealProcessWindowsToScreen(allPids) : new List<IntPtr>();
-            if (revealedHwnds.Count > 0)
+            string? evidence;
+            string fullScreenShot;
+            // The revealed windows are released however the capture ends, cancelled or failed.
+            try
             {
-                // The pause gives revealed windows time to draw before the window capture.
-                await Task.Delay(200, ct);
+                if (revealedHwnds.Count > 0)
+                {
+                    // The pause gives revealed windows time to draw before the window capture.
+                    await Task.Delay(200, ct);
+                }
+
+                evidence = allPids.Count > 0 ? ScreenshotService.CaptureProcessWindowsBase64(allPids, maxDimension: 1600, jpegQuality: 78L) : null;
+                fullScreenShot = ScreenshotService.CaptureCompressedBase64(maxDimension: 1280, jpegQuality: 68L);
             }
-
-            string? evidence = allPids.Count > 0 ? ScreenshotService.CaptureProcessWindowsBase64(allPids, maxDimension: 1600, jpegQuality: 78L) : null;
-            string fullScreenShot = ScreenshotService.CaptureCompressedBase64(maxDimension: 1280, jpegQuality: 68L);
-
-            if (revealedHwnds.Count > 0)
+            finally
             {
-                NativeMethods.ReleaseTopMostWindows(revealedHwnds);
+                if (revealedHwnds.Count > 0)
+                {
+                    NativeMethods.ReleaseTopMostWindows(revealedHwnds);
+                }
             }
 
             bool ok = await api.ReportSuspiciousExeAsync(hwid, findings, fullScreenShot, ct, evidence);
