@@ -83,15 +83,19 @@ public static class SelvoNexBridge
                 }
                 if (needWrite) File.WriteAllBytes(dllPath, dllBytes);
 
-                // The hash is checked again right before loading, so the file that loads is the
+                // The hash is checked again right before loading, with the file held open against
+                // writes, renames and deletes until it is loaded, so the file that loads is the
                 // one that matched.
-                var diskSha = SHA256.HashData(File.ReadAllBytes(dllPath));
-                var diskHex = Convert.ToHexString(diskSha).ToLowerInvariant();
-                if (!string.Equals(diskHex, ExpectedGuardSha256, StringComparison.OrdinalIgnoreCase)) return false;
+                using (var held = new FileStream(dllPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    var diskSha = SHA256.HashData(held);
+                    var diskHex = Convert.ToHexString(diskSha).ToLowerInvariant();
+                    if (!string.Equals(diskHex, ExpectedGuardSha256, StringComparison.OrdinalIgnoreCase)) return false;
 
+                    _libHandle = NativeLibrary.Load(dllPath);
+                }
                 // Exports missing from the library stay null; each wrapper checks its own
                 // delegate.
-                _libHandle = NativeLibrary.Load(dllPath);
                 _fnCheckIntegrity = GetExport<DelGuardCheckIntegrity>("GuardCheckIntegrity");
                 _fnGetFileSha256 = GetExport<DelGuardGetFileSha256>("GuardGetFileSha256");
                 _fnSignVerify = GetExport<DelGuardSignVerify>("GuardSignVerify");
