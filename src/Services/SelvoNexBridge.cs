@@ -13,7 +13,7 @@ namespace FiveMLauncherAC.Services;
 /// </summary>
 public static class SelvoNexBridge
 {
-    static bool _initialized;
+    static volatile bool _initialized;
     static nint _libHandle;
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -44,13 +44,12 @@ public static class SelvoNexBridge
 
     public static bool EnsureLoaded()
     {
-        // Double-checked lock; _initialized is set before loading, so a failed load is never
-        // retried and later calls return false.
+        // Double-checked lock; _initialized is set once the load attempt has ended, so a failed
+        // load is never retried and later calls return false.
         if (_initialized) return _libHandle != nint.Zero;
         lock (_initLock)
         {
             if (_initialized) return _libHandle != nint.Zero;
-            _initialized = true;
             try
             {
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
@@ -108,6 +107,7 @@ public static class SelvoNexBridge
                 return true;
             }
             catch { _libHandle = nint.Zero; return false; }
+            finally { _initialized = true; }
         }
     }
 
