@@ -237,7 +237,8 @@ public static class SelfUpdaterService
 
             var currentPid = Environment.ProcessId;
             // The script waits until this PID is gone and retries the copy every second while the
-            // target is locked. It then relaunches the exe and deletes itself via %~f0.
+            // target is locked, 30 times at most, so a copy that can never succeed still ends. It
+            // then relaunches the exe (the old one if the copy failed) and deletes itself via %~f0.
             var script =
                 "@echo off\r\n" +
                 "chcp 65001 >nul\r\n" +
@@ -247,12 +248,16 @@ public static class SelfUpdaterService
                 "  timeout /t 1 /nobreak >nul\r\n" +
                 "  goto waitproc\r\n" +
                 ")\r\n" +
+                "set tries=0\r\n" +
                 ":retrycopy\r\n" +
+                "if %tries% geq 30 goto relaunch\r\n" +
                 $"copy /y \"{tempExe}\" \"{targetExe}\" >nul 2>&1\r\n" +
                 "if errorlevel 1 (\r\n" +
+                "  set /a tries+=1\r\n" +
                 "  timeout /t 1 /nobreak >nul\r\n" +
                 "  goto retrycopy\r\n" +
                 ")\r\n" +
+                ":relaunch\r\n" +
                 $"del /f /q \"{tempExe}\" >nul 2>&1\r\n" +
                 $"start \"\" \"{targetExe}\"\r\n" +
                 "del \"%~f0\" >nul 2>&1\r\n";
