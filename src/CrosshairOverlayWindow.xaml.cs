@@ -262,8 +262,8 @@ public partial class CrosshairOverlayWindow : Window
                 double radius = (8 + gapPixels * 0.7) * overallScale;
                 var diamond = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse(
-                        $"M{center},{center - radius} L{center + radius},{center} L{center},{center + radius} L{center - radius},{center} Z"),
+                    Data = System.Windows.Media.Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                        $"M{center},{center - radius} L{center + radius},{center} L{center},{center + radius} L{center - radius},{center} Z")),
                     Stroke = brush,
                     StrokeThickness = strokeThickness
                 };
@@ -287,9 +287,9 @@ public partial class CrosshairOverlayWindow : Window
                 double bk = 3.5 * overallScale;
                 var br = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse(
+                    Data = System.Windows.Media.Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"M{center - bx + bk},{center - by} L{center - bx},{center - by} L{center - bx},{center + by} L{center - bx + bk},{center + by} " +
-                        $"M{center + bx - bk},{center - by} L{center + bx},{center - by} L{center + bx},{center + by} L{center + bx - bk},{center + by}"),
+                        $"M{center + bx - bk},{center - by} L{center + bx},{center - by} L{center + bx},{center + by} L{center + bx - bk},{center + by}")),
                     Stroke = brush,
                     StrokeThickness = strokeThickness
                 };
