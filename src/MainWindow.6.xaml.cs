@@ -89,7 +89,7 @@ public partial class MainWindow : Window
                             (DateTime.UtcNow - lastHeartbeat).TotalSeconds >= _config.HeartbeatIntervalSeconds)
                         {
                             lastHeartbeat = DateTime.UtcNow;
-                            await Dispatcher.InvokeAsync(async () => await SyncReportWithServerAsync(_lastReport!, ct));
+                            await await Dispatcher.InvokeAsync(async () => await SyncReportWithServerAsync(_lastReport!, ct));
                         }
                     }
                 }
