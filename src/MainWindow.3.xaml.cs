@@ -377,7 +377,7 @@ namespace FiveMLauncherAC
             _didFullFiveMScanForSession = false;
             _lastReport = null;
             // Incremented atomically once per run, giving each run its own epoch value.
-            Interlocked.Increment(ref _scanEpoch);
+            var scanEpoch = Interlocked.Increment(ref _scanEpoch);
 
             var fivemRunning = FiveMService.IsFiveMRunning();
             if (!fivemRunning)
@@ -507,7 +507,9 @@ namespace FiveMLauncherAC
             catch (OperationCanceledException)
             {
                 // Reached when a newer run or another caller cancels this one. _lastReport stays
-                // null because it was cleared before the scan began.
+                // null because it was cleared before the scan began. A newer run owns the state, so
+                // it is left alone then.
+                if (scanEpoch != Volatile.Read(ref _scanEpoch)) return;
                 _isScanning = false;
                 SetRadarScanning(false);
                 SetDotPulsing(false);
