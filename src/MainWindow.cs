@@ -402,7 +402,7 @@ namespace FiveMLauncherAC
             var desktopB64 = evidence.Desktop;
             var appB64 = evidence.App;
 
-            await _api.SendHeartbeatAsync(fivemRunning, inGameServer: false, flags, ct, desktopB64, appB64, exeFindings);
+            await _api.SendHeartbeatAsync(fivemRunning, inGameServer: isConnectingOrInGame, flags, ct, desktopB64, appB64, exeFindings);
 
             // If the server has not verified this session, a failed report is also submitted. It
             // is built from the runtime flags, with zero duration, so the server receives the same
