@@ -117,6 +117,8 @@ public partial class MainWindow : Window
             DiscordGateUserNameText.Text = !string.IsNullOrWhiteSpace(name) ? name : id;
             DiscordGateUserIdText.Text = $"ID: {id}";
 
+            // Cleared first, so a missing or unreadable avatar never leaves the previous account's.
+            DiscordGateAvatarBrush.ImageSource = null;
             if (!string.IsNullOrWhiteSpace(avatar))
             {
                 try
