@@ -213,7 +213,7 @@ namespace FiveMLauncherAC
 
                 ConsentChk1Text.Text = "Tôi đã đọc và hiểu rõ những gì được kiểm tra và dữ liệu gửi về server";
                 ConsentChk2Text.Text = "Máy tính này là của tôi, hoặc chủ máy đồng ý chạy Launcher kiểm tra";
-                ConsentDeclineBtn.Content = "Từ chối · thoát";
+                ConsentDeclineBtn.Content = _hasConsentedThisSession ? "Đóng" : "Từ chối · thoát";
                 ConsentAcceptBtn.Content = "Đồng ý · bắt đầu kiểm tra PC";
             }
             else
@@ -236,7 +236,7 @@ namespace FiveMLauncherAC
 
                 ConsentChk1Text.Text = "I have read and understood what is checked and what is sent to the server";
                 ConsentChk2Text.Text = "This PC is mine, or its owner allows running the Launcher check";
-                ConsentDeclineBtn.Content = "Decline · close";
+                ConsentDeclineBtn.Content = _hasConsentedThisSession ? "Close" : "Decline · close";
                 ConsentAcceptBtn.Content = "Acknowledge · start PC check";
             }
 
