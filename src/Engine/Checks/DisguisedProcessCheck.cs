@@ -57,9 +57,9 @@ public sealed class DisguisedProcessCheck : IAntiCheatCheck
                 // The drive root is taken from the Windows folder, so a system on D: resolves to
                 // "D:\Windows\System32".
                 var requiredAbsoluteDir = Path.Combine(Path.GetPathRoot(winFolder) ?? @"C:\", requiredRelative);
-                // Running from the expected folder or carrying a valid Microsoft signature clears
-                // the process. Either one is enough.
-                if (CheatSignatures.PathStartsWithDirectory(exePath, requiredAbsoluteDir)
+                // Running from the expected folder itself (not a subfolder of it) or carrying a
+                // valid Microsoft signature clears the process. Either one is enough.
+                if (string.Equals(Path.GetDirectoryName(Path.GetFullPath(exePath)), requiredAbsoluteDir, StringComparison.OrdinalIgnoreCase)
                     || (NativeMethods.HasValidAuthenticodeSignature(exePath, out var signerSubject)
                         && CheatSignatures.IsSignedByTrustedEntity(signerSubject, new[] { "microsoft", "microsoft windows" })))
                 {
