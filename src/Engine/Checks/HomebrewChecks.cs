@@ -257,11 +257,12 @@ namespace FiveMLauncherAC.Engine.Checks
             "rtcore64.sys", "ene.sys", "eneio64.sys", "zam64.sys", "procexp152.sys"
         };
 
+        // Written as the Enum\PCI key names spell them (VEN_vendor&DEV_device).
         private static readonly string[] DmaHardwareIds = new[]
         {
-            "VID_10EE&PID_0666",
-            "VID_10EE&PID_7021",
-            "VID_0403&PID_601F"
+            "VEN_10EE&DEV_0666",
+            "VEN_10EE&DEV_7021",
+            "VEN_0403&DEV_601F"
         };
 
         public Task<CheckOutcome> ExecuteAsync(CancellationToken ct)
