@@ -231,6 +231,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 if (hits.Count > 0)
@@ -288,6 +289,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 // 2. Check PCIe "PCI" registry for FPGA hardware footprint
@@ -312,6 +314,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 // Returning here means the spoofed PCIe check runs only when no vulnerable driver
@@ -334,6 +337,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         return new CheckOutcome(CheckSeverity.Fail, pcieResult.Detail, pcieResult.Findings);
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 if (warnings.Count > 0)
@@ -497,6 +501,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 // Only the MachineGuid and baseboard tests can fail the check. Service names alone
@@ -645,6 +650,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 // 3. Windows Background Activity Moderator (BAM) tracking
@@ -676,6 +682,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 // 4. MuiCache tracking
@@ -757,6 +764,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         }
                     }
                 }
+                catch (OperationCanceledException) { throw; }
                 catch { }
 
                 if (hits.Count > 0)

@@ -141,6 +141,7 @@ public sealed class SpoofedPcieCheck : IAntiCheatCheck
                     }
                 }
             }
+            catch (OperationCanceledException) { throw; }
             catch { }
 
             return suspicious.Count > 0
