@@ -827,7 +827,7 @@ namespace FiveMLauncherAC.Engine.Checks
                     string query = "*[System[(EventID=1102) and TimeCreated[timediff(@SystemTime) <= 86400000]]]";
                     using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(new System.Diagnostics.Eventing.Reader.EventLogQuery("Security", System.Diagnostics.Eventing.Reader.PathType.LogName, query));
                     // One matching event is enough, so only the first result is read.
-                    var ev = reader.ReadEvent();
+                    using var ev = reader.ReadEvent();
                     if (ev != null)
                     {
                         hits.Add("Security audit log was cleared within last 24h (Event 1102)");
@@ -840,7 +840,7 @@ namespace FiveMLauncherAC.Engine.Checks
                 {
                     string query = "*[System[(EventID=104) and TimeCreated[timediff(@SystemTime) <= 86400000]]]";
                     using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(new System.Diagnostics.Eventing.Reader.EventLogQuery("System", System.Diagnostics.Eventing.Reader.PathType.LogName, query));
-                    var ev = reader.ReadEvent();
+                    using var ev = reader.ReadEvent();
                     if (ev != null)
                     {
                         hits.Add("System event log was cleared within last 24h (Event 104)");
