@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
+using System.Text.Json.Serialization;
 
 namespace FiveMLauncherAC.Services;
 
@@ -14,31 +14,31 @@ public sealed class UnknownExeFinding
     /// Process ids stay out of the serialized report. Only names, paths, signature, hash and
     /// product info are written.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public int Pid { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("processName")]
+    [JsonPropertyName("processName")]
     public string ProcessName { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("windowTitle")]
+    [JsonPropertyName("windowTitle")]
     public string WindowTitle { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("exePath")]
+    [JsonPropertyName("exePath")]
     public string ExePath { get; init; } = "";
 
     /// <summary>
     /// Unless set, a finding reports "Unsigned", and Sha256 stays an empty string.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("signatureStatus")]
+    [JsonPropertyName("signatureStatus")]
     public string SignatureStatus { get; init; } = "Unsigned";
 
-    [System.Text.Json.Serialization.JsonPropertyName("sha256")]
+    [JsonPropertyName("sha256")]
     public string Sha256 { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("productInfo")]
+    [JsonPropertyName("productInfo")]
     public string ProductInfo { get; init; } = "";
 
     /// <summary>Internal book-keeping only — never written to the JSON report.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public List<int> AllPids { get; init; } = new();
 }

@@ -319,9 +319,9 @@ public sealed class UnknownExeMonitor
             // against ImpersonatedCompanies.
             if (preCriticalHit == null && !isSigned && !string.IsNullOrWhiteSpace(versionInfo.CompanyName))
             {
-                foreach (string peFieldKw in ImpersonatedCompanies)
+                foreach (string company in ImpersonatedCompanies)
                 {
-                    if (versionInfo.CompanyName.Contains(peFieldKw, StringComparison.OrdinalIgnoreCase))
+                    if (versionInfo.CompanyName.Contains(company, StringComparison.OrdinalIgnoreCase))
                     {
                         preCriticalHit = $"Forged unsigned PE claiming company '{versionInfo.CompanyName}'";
                         break;
@@ -340,7 +340,7 @@ public sealed class UnknownExeMonitor
         try
         {
             FileInfo peFileInfo = new FileInfo(exePath);
-            if (!peFileInfo.Exists || peFileInfo.Length == 0L || peFileInfo.Length > 64L * 1024 * 1024)
+            if (!peFileInfo.Exists || peFileInfo.Length == 0 || peFileInfo.Length > 64L * 1024 * 1024)
             {
                 return new BinaryScanResult(null, null);
             }
@@ -412,8 +412,8 @@ public sealed class UnknownExeMonitor
             // 4) FiveM Memory-Injector: FiveM target + API ghi bộ nhớ / tạo thread từ xa.
             if (containsGameTarget)
             {
-                bool hasOpenProcess = asciiText.Contains("WriteProcessMemory", StringComparison.Ordinal) || asciiText.Contains("NtWriteVirtualMemory", StringComparison.Ordinal) || asciiText.Contains("CreateRemoteThread", StringComparison.Ordinal) || asciiText.Contains("VirtualAllocEx", StringComparison.Ordinal);
-                if (hasOpenProcess)
+                bool hasWriteOrInjectApi = asciiText.Contains("WriteProcessMemory", StringComparison.Ordinal) || asciiText.Contains("NtWriteVirtualMemory", StringComparison.Ordinal) || asciiText.Contains("CreateRemoteThread", StringComparison.Ordinal) || asciiText.Contains("VirtualAllocEx", StringComparison.Ordinal);
+                if (hasWriteOrInjectApi)
                 {
                     return new BinaryScanResult($"FiveM memory-injection binary detected ({Path.GetFileName(exePath)})", null);
                 }
@@ -526,27 +526,27 @@ public sealed class UnknownExeMonitor
             }
 
             // Các trường của Cookie: độ dài package, offset bảng TOC, độ dài bảng TOC.
-            int cookieCodeOffset = (int)ReadBE32(data, cookieOffset + 8);
-            int zlibTableLen = (int)ReadBE32(data, cookieOffset + 12);
-            int pkgTotalLen = (int)ReadBE32(data, cookieOffset + 16);
+            int packageLength = (int)ReadBE32(data, cookieOffset + 8);
+            int tocOffset = (int)ReadBE32(data, cookieOffset + 12);
+            int tocLength = (int)ReadBE32(data, cookieOffset + 16);
             // The values come from uint reads cast to int, so anything above int.MaxValue turns
             // negative and is rejected here or by the bounds check that follows.
-            if (cookieCodeOffset <= 0 || cookieCodeOffset > data.Length || zlibTableLen < 0 || pkgTotalLen <= 0)
+            if (packageLength <= 0 || packageLength > data.Length || tocOffset < 0 || tocLength <= 0)
             {
                 return null;
             }
 
             // Cookie nằm sát cuối file → tính điểm bắt đầu package từ cookie; ngược lại tính từ cuối file.
-            int packageStart = data.Length - cookieOffset <= 128 && cookieOffset + 88 >= cookieCodeOffset
-                ? cookieOffset + cookieLen - cookieCodeOffset
-                : data.Length - cookieCodeOffset;
-            if (packageStart < 0 || packageStart + zlibTableLen + pkgTotalLen > data.Length)
+            int packageStart = data.Length - cookieOffset <= 128 && cookieOffset + cookieLen >= packageLength
+                ? cookieOffset + cookieLen - packageLength
+                : data.Length - packageLength;
+            if (packageStart < 0 || packageStart + tocOffset + tocLength > data.Length)
             {
                 return null;
             }
 
-            int tableOffset = packageStart + zlibTableLen;
-            int pkgTableEnd = tableOffset + pkgTotalLen;
+            int tableOffset = packageStart + tocOffset;
+            int pkgTableEnd = tableOffset + tocLength;
             int decompressed = 0;
 
             int entry = tableOffset;
@@ -641,13 +641,13 @@ public sealed class UnknownExeMonitor
             // A file under 256 bytes, or one without the MZ header, is not inspected. The 256-byte
             // minimum also keeps the read at 0x3C in bounds.
             if (data.Length < 256 || data[0] != 0x4D || data[1] != 0x5A) return false; // MZ
-            int e_lfanew = System.BitConverter.ToInt32(data, 0x3C);
+            int e_lfanew = BitConverter.ToInt32(data, 0x3C);
             // 24 bytes cover the PE signature and file header, so reading NumberOfSections at +6
             // and SizeOfOptionalHeader at +20 stays in bounds.
             if (e_lfanew <= 0 || e_lfanew + 24 >= data.Length) return false;
             if (data[e_lfanew] != 0x50 || data[e_lfanew + 1] != 0x45) return false; // PE\0\0
-            ushort numberOfSections = System.BitConverter.ToUInt16(data, e_lfanew + 6);
-            ushort sizeOfOptionalHeader = System.BitConverter.ToUInt16(data, e_lfanew + 20);
+            ushort numberOfSections = BitConverter.ToUInt16(data, e_lfanew + 6);
+            ushort sizeOfOptionalHeader = BitConverter.ToUInt16(data, e_lfanew + 20);
             int sectionHeaderStart = e_lfanew + 24 + sizeOfOptionalHeader;
             // More than 64 sections is treated as malformed rather than walked.
             if (numberOfSections > 64 || sectionHeaderStart < 0) return false;
@@ -758,11 +758,11 @@ public sealed class UnknownExeMonitor
                 // When the image path is unavailable, the finding uses "Browser" as its process
                 // name and path.
                 string pName = !string.IsNullOrEmpty(path) ? Path.GetFileNameWithoutExtension(path) : "Browser";
-                bool isSoftIdeHost = BrowserAndIdeProcessNames.Contains(pName);
-                bool isCyberCafeProcess = title.Contains("web agent", StringComparison.OrdinalIgnoreCase) && (title.Contains("azura", StringComparison.OrdinalIgnoreCase) || title.Contains("blades", StringComparison.OrdinalIgnoreCase));
+                bool isBrowserOrIdeHost = BrowserAndIdeProcessNames.Contains(pName);
+                bool hasStrongWebAgentTokens = title.Contains("web agent", StringComparison.OrdinalIgnoreCase) && (title.Contains("azura", StringComparison.OrdinalIgnoreCase) || title.Contains("blades", StringComparison.OrdinalIgnoreCase));
                 // Browser or IDE windows get [REVIEW], except web-agent titles that carry the
-                // stronger name tokens checked on the isCyberCafeProcess line.
-                string msg = (isSoftIdeHost && !isCyberCafeProcess ? "[REVIEW] " : "") + $"Cheat Web-Agent / UI detected: \"{title}\"";
+                // stronger name tokens checked on the hasStrongWebAgentTokens line.
+                string msg = (isBrowserOrIdeHost && !hasStrongWebAgentTokens ? "[REVIEW] " : "") + $"Cheat Web-Agent / UI detected: \"{title}\"";
                 issues.Add(msg);
                 findings.Add(new UnknownExeFinding
                 {
@@ -824,7 +824,7 @@ public sealed class UnknownExeMonitor
                 {
                     try
                     {
-                        var fi = new System.IO.FileInfo(localScriptPath);
+                        var fi = new FileInfo(localScriptPath);
                         // Script files are read only between 1 byte and 2 MiB (2,097,152 bytes).
                         if (fi.Length > 0 && fi.Length <= 2 * 1024 * 1024) // 2MB
                         {
@@ -933,8 +933,8 @@ public sealed class UnknownExeMonitor
         try
         {
             // Tìm path dạng: "C:\path\file.py" hoặc C:\path\file.py (cũng hỗ trợ C:/path/file.py)
-            var matches = System.Text.RegularExpressions.Regex.Matches(cmdLine, @"(?:""([^""]+\.(?:py|ps1|bat|cmd|js|mjs|vbs))""|([^\s""]+\.(?:py|ps1|bat|cmd|js|mjs|vbs)))", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            foreach (System.Text.RegularExpressions.Match m in matches)
+            var matches = Regex.Matches(cmdLine, @"(?:""([^""]+\.(?:py|ps1|bat|cmd|js|mjs|vbs))""|([^\s""]+\.(?:py|ps1|bat|cmd|js|mjs|vbs)))", RegexOptions.IgnoreCase);
+            foreach (Match m in matches)
             {
                 // Group 1 is a quoted path and may contain spaces; group 2 is unquoted and cannot.
                 // The first rooted path that exists wins, and relative names yield null.
@@ -1118,11 +1118,11 @@ public sealed class UnknownExeMonitor
                 }
 
                 // Critical tier chỉ xử lý fingerprint âm tính cứng ngay lập tức.
-                bool hasCrisisTaint = criticalHit != null;
+                bool hasCriticalHit = criticalHit != null;
 
                 if (criticalTier)
                 {
-                    if (!hasCrisisTaint)
+                    if (!hasCriticalHit)
                     {
                         newlyVerifiedPids.Add(proc.Id);
                         continue;
@@ -1131,12 +1131,12 @@ public sealed class UnknownExeMonitor
                 else
                 {
                     // The normal tier never reports critical hits.
-                    if (hasCrisisTaint) continue; // critical tier already handled
+                    if (hasCriticalHit) continue; // critical tier already handled
 
                     // Tier thường: chỉ báo khi có Packer, file nằm ở Temp/Downloads/Desktop/ổ rời (không phải installer), hoặc có cửa sổ.
-                    bool isTempDownloadsDsmap = IsTempDownloadsDesktopOrRemovable(exePath) && !IsBenignTempInstaller(exePath, procName);
+                    bool isInRiskyFolder = IsTempDownloadsDesktopOrRemovable(exePath) && !IsBenignTempInstaller(exePath, procName);
                     bool hasWindowSignal = winInfo != null || !string.IsNullOrWhiteSpace(winTitle);
-                    if (packerWarning == null && !isTempDownloadsDsmap && !hasWindowSignal)
+                    if (packerWarning == null && !isInRiskyFolder && !hasWindowSignal)
                     {
                         continue;
                     }
@@ -1145,7 +1145,7 @@ public sealed class UnknownExeMonitor
                 bool isHiddenWindow = winInfo != null && !winInfo.IsVisible;
 
                 string finding;
-                if (!hasCrisisTaint)
+                if (!hasCriticalHit)
                 {
                     finding = packerWarning ?? (isHiddenWindow ? "Unsigned unknown .exe with hidden window: " + Path.GetFileName(exePath) : "Unsigned unknown .exe (" + GetPeMetadataSummary(exePath) + ")");
                 }
@@ -1174,7 +1174,7 @@ public sealed class UnknownExeMonitor
                 }
                 allPids.Add(proc.Id);
 
-                var finding_item = new UnknownExeFinding
+                var findingItem = new UnknownExeFinding
                 {
                     Pid = proc.Id,
                     AllPids = allPids,
@@ -1188,7 +1188,7 @@ public sealed class UnknownExeMonitor
 
                 if (!aggregatedFindings.TryGetValue(exePath, out var existing))
                 {
-                    aggregatedFindings[exePath] = finding_item;
+                    aggregatedFindings[exePath] = findingItem;
                 }
                 else
                 {
@@ -1199,7 +1199,7 @@ public sealed class UnknownExeMonitor
                     bool isCurrentVisible = !string.IsNullOrWhiteSpace(winTitle) && !isHiddenWindow;
                     if (isExistingHidden && isCurrentVisible)
                     {
-                        aggregatedFindings[exePath] = finding_item;
+                        aggregatedFindings[exePath] = findingItem;
                     }
                 }
             }
