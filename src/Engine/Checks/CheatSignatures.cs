@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
+using FiveMLauncherAC.Services;
 
 namespace FiveMLauncherAC.Engine.Checks;
 
@@ -311,7 +312,7 @@ public static readonly string[] TrustedOverlaySigners =
                 // cheat marker. It does not use the token list or the MZ header check.
                 if (meta.Contains("microsoft", StringComparison.OrdinalIgnoreCase)
                     && meta.Contains("hlsl", StringComparison.OrdinalIgnoreCase)
-                    && !global::FiveMLauncherAC.Services.UnknownExeMonitor.ContainsHardCheatMarker(filePath))
+                    && !UnknownExeMonitor.ContainsHardCheatMarker(filePath))
                 {
                     label = "DirectX HLSL Compiler";
                     return true;
@@ -346,7 +347,7 @@ public static readonly string[] TrustedOverlaySigners =
                 }
             }
 
-            if (global::FiveMLauncherAC.Services.UnknownExeMonitor.ContainsHardCheatMarker(filePath))
+            if (UnknownExeMonitor.ContainsHardCheatMarker(filePath))
             {
                 return false;
             }

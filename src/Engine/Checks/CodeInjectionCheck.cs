@@ -148,7 +148,7 @@ public sealed class CodeInjectionCheck : IAntiCheatCheck
                 ? $"Scripting/shell host holding memory handle (0x{access:X}) to {gtaProcName}: {holderName}.exe ({holderPath})"
                 : $"External memory handle (0x{access:X}) to {gtaProcName} held by {holderName}.exe ({holderPath})";
             reasons.Add(finding);
-            if (!(findings is null))
+            if (findings is not null)
             {
                 // Script hosts report their command line as the window title.
                 string? commandLine = neverTrust ? NativeMethods.GetProcessCommandLine(holderPid) : null;
@@ -222,8 +222,8 @@ public sealed class CodeInjectionCheck : IAntiCheatCheck
         var reasons = new List<string>();
         var overlayNotices = new List<string>();
         var winFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        // Despite its name, this is %LocalAppData%\FiveM. It is used only as the fallback root.
-        var programData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FiveM");
+        // %LocalAppData%\FiveM, used only as the fallback root.
+        var localAppDataFiveM = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FiveM");
         var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         var pfx86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
@@ -243,7 +243,7 @@ public sealed class CodeInjectionCheck : IAntiCheatCheck
             .ToList();
         if (fiveMRoots.Count == 0)
         {
-            fiveMRoots.Add(programData.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+            fiveMRoots.Add(localAppDataFiveM.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                            + Path.DirectorySeparatorChar);
         }
 

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -44,26 +45,26 @@ namespace FiveMLauncherAC.Engine.Checks
                         // Empty defaults keep the keyword tests below running on the process name
                         // alone when the main module or its version info cannot be read.
                         string product = "";
-                        string desc = "";
+                        string originalFileName = "";
                         try
                         {
                             string? fileName = p.MainModule?.FileName;
                             if (!string.IsNullOrEmpty(fileName))
                             {
                                 var fvi = FileVersionInfo.GetVersionInfo(fileName);
-                                // desc holds the embedded original file name rather than the
-                                // description, so a renamed executable can still match by the name
-                                // it was built with.
-                                desc = fvi.OriginalFilename ?? "";
+                                // The embedded original file name, not the description, is read
+                                // so a renamed executable can still match by the name it was built
+                                // with.
+                                originalFileName = fvi.OriginalFilename ?? "";
                                 product = fvi.ProductName ?? "";
                             }
                         }
                         catch { }
 
-                        // Check Critical Prohibited Keywords against process name and description
+                        // Check Critical Prohibited Keywords against process name, original file name and product name
                         foreach (var kw in CheatSignatures.CriticalProcessKeywords)
                         {
-                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(desc, kw) || CheatSignatures.ContainsToken(product, kw))
+                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(originalFileName, kw) || CheatSignatures.ContainsToken(product, kw))
                             {
                                 findings.Add($"Active tool detected: {name} ({kw})");
                                 // The break limits each keyword list to one entry per process. A
@@ -75,7 +76,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         // Check Review Debuggers
                         foreach (var kw in CheatSignatures.ReviewDebuggerKeywords)
                         {
-                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(desc, kw) || CheatSignatures.ContainsToken(product, kw))
+                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(originalFileName, kw) || CheatSignatures.ContainsToken(product, kw))
                             {
                                 // Debugger matches go into findings rather than warnings, so they
                                 // fail the check just like critical tools.
@@ -86,7 +87,7 @@ namespace FiveMLauncherAC.Engine.Checks
 
                         foreach (var kw in CheatSignatures.WarningDevToolKeywords)
                         {
-                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(desc, kw) || CheatSignatures.ContainsToken(product, kw))
+                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(originalFileName, kw) || CheatSignatures.ContainsToken(product, kw))
                             {
                                 warnings.Add($"Developer/Inspector tool open: {name} ({kw})");
                                 break;
@@ -97,7 +98,7 @@ namespace FiveMLauncherAC.Engine.Checks
                         // name only, not the product name.
                         foreach (var kw in CheatSignatures.WarningSnifferKeywords)
                         {
-                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(desc, kw))
+                            if (CheatSignatures.ContainsToken(name, kw) || CheatSignatures.ContainsToken(originalFileName, kw))
                             {
                                 warnings.Add($"Network debugger running: {name}");
                                 break;
@@ -119,15 +120,15 @@ namespace FiveMLauncherAC.Engine.Checks
                     // The monitor's results are merged into findings with a case-insensitive
                     // duplicate test, so an item it reports that is already in the list is not
                     // added twice. The second tuple element is not used.
-                    var (bootStale, _) = UnknownExeMonitor.EvaluateInitialBlockingExes(true, null);
-                    foreach (var item in bootStale)
+                    var (blockingIssues, _) = UnknownExeMonitor.EvaluateInitialBlockingExes(true, null);
+                    foreach (var item in blockingIssues)
                     {
                         if (!findings.Contains(item, StringComparer.OrdinalIgnoreCase))
                             findings.Add(item);
                     }
 
-                    var (staleCheats, _) = UnknownExeMonitor.EvaluateScriptHostsAndWebCheats();
-                    foreach (var item in staleCheats)
+                    var (scriptHostIssues, _) = UnknownExeMonitor.EvaluateScriptHostsAndWebCheats();
+                    foreach (var item in scriptHostIssues)
                     {
                         if (!findings.Contains(item, StringComparer.OrdinalIgnoreCase))
                             findings.Add(item);
@@ -199,7 +200,7 @@ namespace FiveMLauncherAC.Engine.Checks
         /// <summary>
         /// In this check these tokens are matched only against named-pipe names.
         /// </summary>
-        private static readonly string[] KnownPipesOrWindowTokens = new[]
+        private static readonly string[] KnownPipeTokens = new[]
         {
             "eulen", "redengine", "susano", "skript.gg", "cheatengine", "ce_pipe", "xenos_ipc"
         };
@@ -220,7 +221,7 @@ namespace FiveMLauncherAC.Engine.Checks
                     {
                         ct.ThrowIfCancellationRequested();
                         var name = Path.GetFileName(pipe);
-                        foreach (var kw in KnownPipesOrWindowTokens)
+                        foreach (var kw in KnownPipeTokens)
                         {
                             // There is no break, so a pipe name that matches two tokens is listed
                             // twice.
@@ -825,7 +826,7 @@ namespace FiveMLauncherAC.Engine.Checks
                     // match. If the log cannot be opened or read, the error is swallowed and no
                     // hit is added.
                     string query = "*[System[(EventID=1102) and TimeCreated[timediff(@SystemTime) <= 86400000]]]";
-                    using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(new System.Diagnostics.Eventing.Reader.EventLogQuery("Security", System.Diagnostics.Eventing.Reader.PathType.LogName, query));
+                    using var reader = new EventLogReader(new EventLogQuery("Security", PathType.LogName, query));
                     // One matching event is enough, so only the first result is read.
                     using var ev = reader.ReadEvent();
                     if (ev != null)
@@ -839,7 +840,7 @@ namespace FiveMLauncherAC.Engine.Checks
                 try
                 {
                     string query = "*[System[(EventID=104) and TimeCreated[timediff(@SystemTime) <= 86400000]]]";
-                    using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(new System.Diagnostics.Eventing.Reader.EventLogQuery("System", System.Diagnostics.Eventing.Reader.PathType.LogName, query));
+                    using var reader = new EventLogReader(new EventLogQuery("System", PathType.LogName, query));
                     using var ev = reader.ReadEvent();
                     if (ev != null)
                     {

@@ -21,7 +21,7 @@ public sealed class WindowsFilesCheck : IAntiCheatCheck
     {
         return Task.Run(async () =>
         {
-            var findings = new System.Collections.Generic.List<string>();
+            var findings = new List<string>();
 
             string system32 = Environment.GetFolderPath(Environment.SpecialFolder.System);
             string[] coreSystemFiles = ["kernel32.dll", "ntdll.dll", "user32.dll", "ws2_32.dll"];
@@ -62,7 +62,7 @@ public sealed class AntivirusCheck : IAntiCheatCheck
     {
         return Task.Run(async () =>
         {
-            var findings = new System.Collections.Generic.List<string>();
+            var findings = new List<string>();
             try
             {
                 using var regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows Defender\Real-Time Protection");
@@ -108,7 +108,7 @@ public sealed class SpoofedPcieCheck : IAntiCheatCheck
     {
         return Task.Run(async () =>
         {
-            var suspicious = new System.Collections.Generic.List<string>();
+            var suspicious = new List<string>();
 
             try
             {
