@@ -49,10 +49,10 @@ public sealed class DiscordAuthService : IDisposable
     // Returns (success, token, status, allDetectedDiscordIds)
     // token is null when the website returns none.
     // allDetectedDiscordIds contains every ID found on the PC.
-    public async Task<(bool Success, string? Token, DiscordWhitelistStatus Status, System.Collections.Generic.List<string> AllDetectedDiscordIds)>
+    public async Task<(bool Success, string? Token, DiscordWhitelistStatus Status, List<string> AllDetectedDiscordIds)>
         TryDetectAndCheckLocalDiscordAsync(CancellationToken ct)
     {
-        System.Collections.Generic.List<string> allIds = new();
+        List<string> allIds = new();
         try
         {
             var clientId = await FetchClientIdAsync(ct);
@@ -63,7 +63,7 @@ public sealed class DiscordAuthService : IDisposable
             if (localUsers.Count == 0)
                 return (false, null, new DiscordWhitelistStatus(false, false, false, false, false, false, "", "", "", "", "no_local_discord"), allIds);
 
-            allIds = localUsers.Select(u => u.Id).Distinct(System.StringComparer.Ordinal).ToList();
+            allIds = localUsers.Select(u => u.Id).Distinct(StringComparer.Ordinal).ToList();
 
             var url = _config.WebsiteBaseUrl.TrimEnd('/') + "/api/launcher/discord-ipc-check";
             var payload = new { discordIds = allIds };
@@ -90,24 +90,24 @@ public sealed class DiscordAuthService : IDisposable
             bool webApproved = root.TryGetProperty("webApproved", out var waP) && waP.GetBoolean();
             string? token = root.TryGetProperty("token", out var tP) ? tP.GetString() : null;
 
-            var cId = localUsers[0].Id;
-            var cUn = localUsers[0].Username;
-            var cDi = localUsers[0].DisplayName;
-            var cAv = localUsers[0].AvatarUrl;
+            var userId = localUsers[0].Id;
+            var userName = localUsers[0].Username;
+            var displayName = localUsers[0].DisplayName;
+            var avatarUrl = localUsers[0].AvatarUrl;
 
             if (root.TryGetProperty("user", out var user) && user.ValueKind == JsonValueKind.Object)
             {
-                cId = user.TryGetProperty("id", out var ui) ? (ui.GetString() ?? cId) : cId;
-                cUn = user.TryGetProperty("username", out var uu) ? (uu.GetString() ?? cUn) : cUn;
+                userId = user.TryGetProperty("id", out var ui) ? (ui.GetString() ?? userId) : userId;
+                userName = user.TryGetProperty("username", out var uu) ? (uu.GetString() ?? userName) : userName;
                 var dn = user.TryGetProperty("global_name", out var dn2) ? dn2.GetString() : null;
-                cDi = !string.IsNullOrWhiteSpace(dn) ? dn! : cUn;
+                displayName = !string.IsNullOrWhiteSpace(dn) ? dn! : userName;
                 var av = user.TryGetProperty("avatar_url", out var av2) ? (av2.GetString() ?? "") : "";
-                if (!string.IsNullOrWhiteSpace(av)) cAv = av;
+                if (!string.IsNullOrWhiteSpace(av)) avatarUrl = av;
             }
 
             return (true, token, new DiscordWhitelistStatus(
                 ok, true, whitelisted, inGuild, hasRole, webApproved,
-                cId, cUn, cDi, cAv, ""), allIds);
+                userId, userName, displayName, avatarUrl, ""), allIds);
         }
         catch (Exception ex)
         {
@@ -126,7 +126,7 @@ public sealed class DiscordAuthService : IDisposable
             using var resp = await _http.GetAsync(url, ct);
             var json = await resp.Content.ReadAsStringAsync(ct);
 
-            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (resp.StatusCode == HttpStatusCode.Unauthorized)
                 return new DiscordWhitelistStatus(false, false, false, false, false, false, "", "", "", "", "invalid_token");
 
             if (!resp.IsSuccessStatusCode)

@@ -20,7 +20,7 @@ public static class DiscordIpcDetector
     public static async Task<List<LocalDiscordUser>> DetectRunningDiscordUsersAsync(string clientId, CancellationToken ct)
     {
         var results = new List<LocalDiscordUser>();
-        var seenIds = new HashSet<string>(System.StringComparer.Ordinal);
+        var seenIds = new HashSet<string>(StringComparer.Ordinal);
 
         if (string.IsNullOrWhiteSpace(clientId))
             return results;

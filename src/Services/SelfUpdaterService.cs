@@ -68,7 +68,7 @@ public static class SelfUpdaterService
         // returns empty or "unknown".
         var hash = SelvoNexBridge.GetSelfBinarySha256();
         if (string.IsNullOrWhiteSpace(hash) || hash == "unknown")
-            hash = FiveMLauncherAC.Engine.Checks.CheatSignatures.ComputeFileSha256Safe(targetExe);
+            hash = Engine.Checks.CheatSignatures.ComputeFileSha256Safe(targetExe);
 
         // A SHA-256 hex string is 64 characters (32 bytes). Any other length is treated as an
         // unreadable current build.
