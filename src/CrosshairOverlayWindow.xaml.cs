@@ -177,7 +177,7 @@ public partial class CrosshairOverlayWindow : Window
     /// <summary>
     /// Renders a crosshair style onto a Canvas. Coordinates are in device-independent pixels.
     /// </summary>
-    public static void RenderCrosshairToCanvas(Canvas canvas, double canvasSize, string style, System.Windows.Media.Color color, double scale, double thickness, double gap)
+    public static void RenderCrosshairToCanvas(Canvas canvas, double canvasSize, string style, Color color, double scale, double thickness, double gap)
     {
         canvas.Children.Clear();
         double center = canvasSize / 2.0;
@@ -218,7 +218,7 @@ public partial class CrosshairOverlayWindow : Window
         }
 
         // Alpha 64 of 255 is about a quarter opacity; it is used only as the heart's fill.
-        var halfTransparent = new SolidColorBrush(System.Windows.Media.Color.FromArgb(64, color.R, color.G, color.B));
+        var heartFill = new SolidColorBrush(Color.FromArgb(64, color.R, color.G, color.B));
 
         switch (style)
         {
@@ -262,7 +262,7 @@ public partial class CrosshairOverlayWindow : Window
                 double radius = (8 + gapPixels * 0.7) * overallScale;
                 var diamond = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                    Data = Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"M{center},{center - radius} L{center + radius},{center} L{center},{center + radius} L{center - radius},{center} Z")),
                     Stroke = brush,
                     StrokeThickness = strokeThickness
@@ -287,7 +287,7 @@ public partial class CrosshairOverlayWindow : Window
                 double bk = 3.5 * overallScale;
                 var br = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+                    Data = Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"M{center - bx + bk},{center - by} L{center - bx},{center - by} L{center - bx},{center + by} L{center - bx + bk},{center + by} " +
                         $"M{center + bx - bk},{center - by} L{center + bx},{center - by} L{center + bx},{center + by} L{center + bx - bk},{center + by}")),
                     Stroke = brush,
@@ -303,17 +303,17 @@ public partial class CrosshairOverlayWindow : Window
                 // 7.5.
                 var heart = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse("M0,7.5 C0,7.5 -9,1.5 -9,-4 C-9,-7 -6.7,-9 -4.2,-9 C-2.4,-9 -0.8,-7.9 0,-6.4 C0.8,-7.9 2.4,-9 4.2,-9 C6.7,-9 9,-7 9,-4 C9,1.5 0,7.5 0,7.5 Z"),
+                    Data = Geometry.Parse("M0,7.5 C0,7.5 -9,1.5 -9,-4 C-9,-7 -6.7,-9 -4.2,-9 C-2.4,-9 -0.8,-7.9 0,-6.4 C0.8,-7.9 2.4,-9 4.2,-9 C6.7,-9 9,-7 9,-4 C9,1.5 0,7.5 0,7.5 Z"),
                     Stroke = brush,
                     StrokeThickness = strokeThickness,
-                    Fill = halfTransparent
+                    Fill = heartFill
                 };
                 var transform = new TransformGroup();
-                transform.Children.Add(new System.Windows.Media.ScaleTransform(heartScale, heartScale));
+                transform.Children.Add(new ScaleTransform(heartScale, heartScale));
                 // In a TransformGroup the scale applies first, so the move to the centre is not
                 // scaled. The extra 1 pushes the heart down because its outline sits mostly above
                 // its origin.
-                transform.Children.Add(new System.Windows.Media.TranslateTransform(center, center + 1));
+                transform.Children.Add(new TranslateTransform(center, center + 1));
                 heart.RenderTransform = transform;
                 canvas.Children.Add(heart);
                 break;
