@@ -52,7 +52,7 @@ namespace FiveMLauncherAC
                         new DoubleAnimation(14, 0, TimeSpan.FromMilliseconds(280))
                         { BeginTime = delay, EasingFunction = ease });
                 }
-            }, System.Windows.Threading.DispatcherPriority.Loaded);
+            }, DispatcherPriority.Loaded);
         }
 
         private void StartCityPlayerCountLoop()
@@ -185,12 +185,12 @@ namespace FiveMLauncherAC
         /// <summary>
         /// A null or blank URL uses the default download page.
         /// </summary>
-        private static void OpenFixDownloadPage(string? fallbackUrl = null)
+        private static void OpenFixDownloadPage(string? url = null)
         {
             try
             {
-                string target = !string.IsNullOrWhiteSpace(fallbackUrl)
-                    ? fallbackUrl!
+                string target = !string.IsNullOrWhiteSpace(url)
+                    ? url!
                     : "https://dallezo.example/fix";
                 // Only absolute http or https URIs are handed to the shell. Anything else falls
                 // back to the default page.
@@ -240,7 +240,7 @@ namespace FiveMLauncherAC
             };
 
             // Raises the overlay above the other layers so the prompt cannot be covered.
-            System.Windows.Controls.Panel.SetZIndex(BunnyDialogOverlay, 99);
+            Panel.SetZIndex(BunnyDialogOverlay, 99);
             ShowModal(BunnyDialogOverlay, BunnyDialogCard);
         }
 
@@ -433,8 +433,8 @@ namespace FiveMLauncherAC
                 // A named event in the Local namespace is shared within the user session. Any
                 // process that signals it brings this window back. AutoReset wakes one wait per
                 // signal.
-                _activateEvent = new System.Threading.EventWaitHandle(
-                    false, System.Threading.EventResetMode.AutoReset,
+                _activateEvent = new EventWaitHandle(
+                    false, EventResetMode.AutoReset,
                     App.ActivateEventName);
 
                 _ = Task.Run(() =>
@@ -632,7 +632,7 @@ namespace FiveMLauncherAC
 
         private void StopAllDecorativeAnimations()
         {
-            _v3AnimTimer?.Stop();
+            _decorAnimTimer?.Stop();
             AmbientParticleCanvas.Children.Clear();
             _particles.Clear();
 

@@ -69,15 +69,15 @@ public partial class MainWindow
 
         // The timer is created and its Tick handler attached only once, so repeated calls only
         // retune the interval and never stack handlers.
-        if (_v3AnimTimer == null) 
+        if (_decorAnimTimer == null) 
         {
-            _v3AnimTimer = new DispatcherTimer(DispatcherPriority.Render);
-            _v3AnimTimer.Tick += V3AnimTimer_Tick;
+            _decorAnimTimer = new DispatcherTimer(DispatcherPriority.Render);
+            _decorAnimTimer.Tick += DecorAnimTimer_Tick;
         }
         // ULTRA ticks about 30 times a second and other modes about 20. Particle speeds are per
         // tick, so they move slower in wall time outside ULTRA.
-        _v3AnimTimer.Interval = TimeSpan.FromMilliseconds(mode == "ULTRA" ? 33 : 50);
-        _v3AnimTimer.Start();
+        _decorAnimTimer.Interval = TimeSpan.FromMilliseconds(mode == "ULTRA" ? 33 : 50);
+        _decorAnimTimer.Start();
     }
 
     private void EnsureParticlePool(int count) 
@@ -88,7 +88,7 @@ public partial class MainWindow
         AmbientParticleCanvas.Children.Clear();
         _particles.Clear();
 
-        var geometry = System.Windows.Media.Geometry.Parse("M8,0 C13,4 13,12 8,16 C3,12 3,4 8,0 Z");
+        var geometry = Geometry.Parse("M8,0 C13,4 13,12 8,16 C3,12 3,4 8,0 Z");
 
         const double spawnMaxX = 1440;
         const double spawnMaxY = 900;
@@ -103,7 +103,7 @@ public partial class MainWindow
             if (isPath) 
             {
                 rot = new RotateTransform(_rng.Next(0, 360));
-                var p = new System.Windows.Shapes.Path
+                el = new System.Windows.Shapes.Path
                 {
                     Data = geometry,
                     Width = _rng.Next(10, 16),
@@ -111,22 +111,20 @@ public partial class MainWindow
                     Stretch = Stretch.Uniform,
                     Fill = BrushFromHex(i % 2 == 0 ? "#FF80BF" : "#FF2D95"),
                     Opacity = 0.25 + (_rng.NextDouble() * 0.35),
-                    RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                    RenderTransformOrigin = new Point(0.5, 0.5),
                     RenderTransform = rot
                 };
-                el = p;
             }
             else 
             {
                 var d = _rng.Next(3, 6);
-                var e = new Ellipse
+                el = new Ellipse
                 {
                     Width = d,
                     Height = d,
                     Fill = BrushFromHex("#FFB8DD"),
                     Opacity = 0.2 + (_rng.NextDouble() * 0.35)
                 };
-                el = e;
             }
 
             var x = _rng.NextDouble() * spawnMaxX;
@@ -152,7 +150,7 @@ public partial class MainWindow
         }
     }
 
-    private void V3AnimTimer_Tick(object? sender, EventArgs e) 
+    private void DecorAnimTimer_Tick(object? sender, EventArgs e) 
     {
         if (_decorPaused) return;
         // A null GraphicsMode counts as ULTRA. LOW leaves the timer running but does no work.
@@ -268,10 +266,10 @@ public partial class MainWindow
         // Colour strings must be accepted by ColorConverter, or the conversion throws. An angle of
         // 0 gives a left-to-right gradient.
         SecurityAlertBorder.Background = new LinearGradientBrush(
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(bgFrom),
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(bgTo), 0);
+            (Color)ColorConverter.ConvertFromString(bgFrom),
+            (Color)ColorConverter.ConvertFromString(bgTo), 0);
         AlertGlowBg.Background = BrushFromHex(bgTo);
-        AlertGlowEffect.Color = (System.Windows.Media.Color)ColorConverter.ConvertFromString(borderHex);
+        AlertGlowEffect.Color = (Color)ColorConverter.ConvertFromString(borderHex);
 
         SecurityAlertTitleText.Text = title;
         SecurityAlertSubText.Text = sub;
@@ -290,7 +288,7 @@ public partial class MainWindow
             // Failures are listed before warnings, capped at 10 items. The accent is red if any
             // failure exists and amber for warnings only.
             var items = _lastReport.Failures.Concat(_lastReport.Warnings).Take(10);
-            ShowBunnyNotice(SecurityAlertTitleText.Text, string.Join("\n• ", items.Select(x => x)),
+            ShowBunnyNotice(SecurityAlertTitleText.Text, string.Join("\n• ", items),
                 "!", _lastReport.Failures.Count > 0 ? "#FF4567" : "#FFB74D");
             return;
         }

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
     private Action? _dialogPrimaryAction;
     private Action? _dialogSecondaryAction;
     private DispatcherTimer? _playerCountAnimTimer;
-    private DispatcherTimer? _v3AnimTimer;
+    private DispatcherTimer? _decorAnimTimer;
     private bool _decorPaused;
     private double _targetParallaxX, _targetParallaxY, _currentParallaxX, _currentParallaxY;
     private DispatcherTimer? _toastHideTimer;
@@ -296,8 +296,8 @@ public partial class MainWindow : Window
 
             TimeSpan mainDur = TimeSpan.FromMilliseconds(600);
             MainShellGrid.BeginAnimation(OpacityProperty, new DoubleAnimation(0.0, 1.0, mainDur) { EasingFunction = ease });
-            MainShellScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, new DoubleAnimation(0.965, 1.0, mainDur) { EasingFunction = ease });
-            MainShellScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, new DoubleAnimation(0.965, 1.0, mainDur) { EasingFunction = ease });
+            MainShellScale.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.965, 1.0, mainDur) { EasingFunction = ease });
+            MainShellScale.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.965, 1.0, mainDur) { EasingFunction = ease });
             RunChecksGridStaggerAnimation();
         };
         revealTimer.Start();
