@@ -45,9 +45,9 @@ public partial class MainWindow : Window
     private async Task RunBackgroundLoopAsync(CancellationToken ct)
     {
         // MinValue makes the first server sync due on the first pass.
-        var lastHeartbeat = DateTime.MinValue;
+        var lastServerSync = DateTime.MinValue;
         // Set to now, so the first auto-update attempt waits 30 seconds.
-        var lastHeartbeatUiAttempt = DateTime.UtcNow;
+        var lastAutoUpdateAttempt = DateTime.UtcNow;
         while (!ct.IsCancellationRequested)
         {
             try
@@ -56,9 +56,9 @@ public partial class MainWindow : Window
                 var gameRunning = FiveMService.IsFiveMGameProcessRunning();
                 // Updates are only triggered while the client is not running, at most every 30
                 // seconds, without awaiting.
-                if (!fivemRunning && (DateTime.UtcNow - lastHeartbeatUiAttempt).TotalSeconds >= 30)
+                if (!fivemRunning && (DateTime.UtcNow - lastAutoUpdateAttempt).TotalSeconds >= 30)
                 {
-                    lastHeartbeatUiAttempt = DateTime.UtcNow;
+                    lastAutoUpdateAttempt = DateTime.UtcNow;
                     _ = TryTriggerAutoUpdateAsync(false);
                 }
                 var optimizingForGame = gameRunning && _prefs.SmoothPlayConsent;
@@ -86,9 +86,9 @@ public partial class MainWindow : Window
                     {
                         _inGameServer = false;
                         if (!_runtimeFlagged && !_serverRejected && _lastReport.Passed &&
-                            (DateTime.UtcNow - lastHeartbeat).TotalSeconds >= _config.HeartbeatIntervalSeconds)
+                            (DateTime.UtcNow - lastServerSync).TotalSeconds >= _config.HeartbeatIntervalSeconds)
                         {
-                            lastHeartbeat = DateTime.UtcNow;
+                            lastServerSync = DateTime.UtcNow;
                             await await Dispatcher.InvokeAsync(async () => await SyncReportWithServerAsync(_lastReport!, ct));
                         }
                     }

@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         
         if (!string.IsNullOrWhiteSpace(_prefs.DiscordToken))
         {
-            var res = await _discordAuth.CheckWhitelistStatusAsync(_prefs.DiscordToken!, System.Threading.CancellationToken.None);
+            var res = await _discordAuth.CheckWhitelistStatusAsync(_prefs.DiscordToken!, CancellationToken.None);
             _lastDiscordStatus = res;
             _discordWhitelisted = res.Ok && res.Whitelisted;
             UpdateDiscordSidebarCard(res);
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         // Any earlier login attempt is cancelled and its source disposed before a new one starts.
         _discordLoginCts?.Cancel();
         _discordLoginCts?.Dispose();
-        _discordLoginCts = new System.Threading.CancellationTokenSource();
+        _discordLoginCts = new CancellationTokenSource();
 
         DiscordGateLoginBtn.IsEnabled = false;
         DiscordGateStatusText.Foreground = BrushFromHex("#FF80BF");
@@ -416,11 +416,11 @@ public partial class MainWindow : Window
         ScanSubText.Text = subtitle;
     }
 
-    private static System.Windows.Media.SolidColorBrush BrushFromHex(string hex)
+    private static SolidColorBrush BrushFromHex(string hex)
     {
         // The input must be a color string such as "#35E69A"; a malformed string throws. Every
         // call creates a new brush.
-        var color = (Color)System.Windows.Media.ColorConverter.ConvertFromString(hex);
-        return new System.Windows.Media.SolidColorBrush(color);
+        var color = (Color)ColorConverter.ConvertFromString(hex);
+        return new SolidColorBrush(color);
     }
 }

@@ -19,7 +19,7 @@ public partial class MainWindow
             _verifiedWithServer = false;
             _inGameServer = false;
             ServerSyncBadgeText.Text = IsVi ? "Server: Đang kết nối lại..." : "Server: Reconnecting...";
-            ServerSyncBadgeText.Foreground = (System.Windows.Media.Brush)FiveMLauncherAC.MainWindow.BrushFromHex("#FBBF24");
+            ServerSyncBadgeText.Foreground = BrushFromHex("#FBBF24");
         }
         UpdateFiveMLinkBadge(fivemRunning, gameRunning);
         UpdateJoinButtonState();
@@ -29,7 +29,7 @@ public partial class MainWindow
     {
         // Calls within 12 seconds of the last capture return (null, null) unless bypassCooldown is
         // set.
-        if (!bypassCooldown && (DateTime.UtcNow - _lastScreenshotUtc).TotalSeconds < 12d)
+        if (!bypassCooldown && (DateTime.UtcNow - _lastScreenshotUtc).TotalSeconds < 12)
             return (null, null);
 
         // Stamped before capturing, so an empty or failed capture still starts the cooldown.
@@ -38,7 +38,7 @@ public partial class MainWindow
         // A finding without AllPids falls back to its single Pid; non-positive and duplicate pids
         // are dropped.
         List<int> pids = findings?
-            .SelectMany(f => f.AllPids.Count > 0 ? f.AllPids : (IEnumerable<int>)new List<int> { f.Pid })
+            .SelectMany(f => f.AllPids.Count > 0 ? f.AllPids : new List<int> { f.Pid })
             .Where(p => p > 0)
             .Distinct()
             .ToList() ?? new List<int>();
