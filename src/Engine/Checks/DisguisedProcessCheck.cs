@@ -12,7 +12,7 @@ namespace FiveMLauncherAC.Engine.Checks;
 /// <summary>
 /// Detects executables that carry the name of a Windows system binary (svchost / runtimebroker / …)
 /// but run from outside the expected system folder without a trusted Microsoft signature.
-/// Findings are returned on CheckOutcome.Details.
+/// Findings are returned on CheckOutcome.Findings.
 /// </summary>
 public sealed class DisguisedProcessCheck : IAntiCheatCheck
 {
